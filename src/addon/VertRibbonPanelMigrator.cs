@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using Autodesk.AutoCAD.ADMigrator;
+using Autodesk.AutoCAD.CustomMigrator;
+using Autodesk.AutoCAD.Customization;
+
+namespace VerticalAdMigrator
+{
+    internal class VertRibbonPanelMigrator : RibbonPanelMigrator
+    {
+        private VertAdMigratorUidMappingReader mappingReader;
+
+        public VertRibbonPanelMigrator(CustomizationSection sourceCUIx, CustomizationSection targetCUIx, Dictionary<string, string> uidMap, IFileLog logger, VertAdMigratorUidMappingReader mVertAdMigratorUidMappingReader) :
+            base(sourceCUIx, targetCUIx, uidMap, logger)
+        {
+            mappingReader = mVertAdMigratorUidMappingReader;
+            base.PreserveTargetElementID = true;
+            base.RetainRevision = true;
+        }
+
+
+
+        protected override RibbonItem FindItemInTargetContainer(string sourceElementID, CustomizationCollection targetContainer)
+        {
+            string oldmapTargetElementID = mappingReader.GetNewMappingId(sourceElementID);
+            return base.FindItemInTargetContainer(oldmapTargetElementID, targetContainer);
+        }
+
+        protected override CustomizationElement FindItemInTarget(string elementID)
+        {
+            string oldmapTargetElementID = mappingReader.GetNewMappingId(elementID);
+            return base.FindItemInTarget(oldmapTargetElementID);
+        }
+
+
+
+        // UID 매핑은 ACADM CUI에만 적용합니다.
+        protected override string GetMappingOldElementID(string sMappedNewId)
+        {
+            return IsAcadmCUI() ? mappingReader.GetOldMappingId(sMappedNewId) : sMappedNewId;
+        }
+
+        protected override string GetMappingNewElementID(string sMappedOldId)
+        {
+            return IsAcadmCUI() ? mappingReader.GetNewMappingId(sMappedOldId) : sMappedOldId;
+        }
+
+        // 소스 CUI가 ACADM인지 판단 (파일 이름 또는 상위 폴더 이름이 "acadm"이면 ACADM CUI)
+        protected bool IsAcadmCUI()
+        {
+            string parentFolder = GetParentFolderName(SourceCS.CUIFileName);
+            bool fileIsAcadm = SourceCS.CUIFileBaseName.IsEqualNoCase("acadm");
+            bool pathIsAcadm = parentFolder != null && parentFolder.IsEqualNoCase("acadm");
+            return (fileIsAcadm || pathIsAcadm) ? true : false;
+        }
+
+        protected string GetParentFolderName(string sFullPath)
+        {
+            string[] folders = sFullPath.Split('\\');
+            int noOfFolders = folders.Length;
+            if (noOfFolders > 1)
+                return folders[noOfFolders - 2];
+            else
+                return null;
+        }
+
+
+    }
+}
