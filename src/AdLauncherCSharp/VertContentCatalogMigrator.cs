@@ -1,10 +1,6 @@
 namespace VerticalAdMigrator
 {
-  using Autodesk.AutoCAD.ApplicationServices;
-  using Autodesk.AutoCAD.Configuration;
   using Autodesk.AutoCAD.CustomMigrator;
-  using Autodesk.AutoCAD.DatabaseServices;
-  using Autodesk.AutoCAD.ResetSettings;
   using Microsoft.Win32;
   using System;
   using System.Collections.Generic;

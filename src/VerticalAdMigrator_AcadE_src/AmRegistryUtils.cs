@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using AdMigLib;
 using Autodesk.AutoCAD.CustomMigrator;
 using Microsoft.Win32;
 using System.Linq;

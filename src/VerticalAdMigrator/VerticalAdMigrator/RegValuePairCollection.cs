@@ -1,0 +1,11 @@
+using System.Collections.ObjectModel;
+
+namespace VerticalAdMigrator
+{
+    /// <summary>
+    /// The registry values of one RegItem.
+    /// </summary>
+    class RegValuePairCollection : Collection<RegValuePair>
+    {
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using Microsoft.Win32;
+using VerticalRegBackup;
+using Xunit;
+
+namespace VerticalAdMigrator.Tests
+{
+    /// <summary>Job 7: registry tree backup and restore.</summary>
+    public class RegistryBackupTests
+    {
+        [Fact]
+        public void CreateBackupRegTree_ThenRestore_BringsBackTheDeletedKeyWithSubkeysAndValues()
+        {
+            string parent = @"Software\VertAdMigratorTests\" + Guid.NewGuid().ToString("N");
+            using (RegistryKey catalog = Registry.CurrentUser.CreateSubKey(parent + @"\Catalog"))
+            {
+                catalog.SetValue("Name", "Parts");
+                using (RegistryKey sub = catalog.CreateSubKey("Mechanical"))
+                    sub.SetValue("Path0", "mech.apc");
+                using (RegistryKey sub = catalog.CreateSubKey("Electrical"))
+                    sub.SetValue("Path0", "elec.apc");
+            }
+            var backup = new VerticalRegKeyBackup();
+            using (RegistryKey catalog = Registry.CurrentUser.OpenSubKey(parent + @"\Catalog"))
+                backup.CreateBackupRegTree(catalog);
+
+            Registry.CurrentUser.DeleteSubKeyTree(parent + @"\Catalog");
+            using (RegistryKey parentKey = Registry.CurrentUser.OpenSubKey(parent, true))
+                backup.RestoreCatalogRegistryFromBackupTree(parentKey);
+
+            Assert.Equal("Parts", Registry.CurrentUser.OpenSubKey(parent + @"\Catalog").GetValue("Name"));
+            Assert.Equal("mech.apc", Registry.CurrentUser.OpenSubKey(parent + @"\Catalog\Mechanical").GetValue("Path0"));
+            Assert.Equal("elec.apc", Registry.CurrentUser.OpenSubKey(parent + @"\Catalog\Electrical").GetValue("Path0"));
+        }
+    }
+}
