@@ -5,13 +5,25 @@ SHELL := /bin/bash
 SCRATCH := $(CURDIR)/.scratch
 TESTBIN := tests/bin/Debug/net48
 
-.PHONY: build test
+EXAMPLEBIN := example/bin/Debug/net48
+
+.PHONY: build test start
 
 build:
 	dotnet build -nologo -v q tests/VerticalAdMigrator.Tests.csproj
+	dotnet build -nologo -v q example/ExampleHost.csproj
 
 test: build
 	rm -rf $(SCRATCH)/test && mkdir -p $(SCRATCH)/test/registry
 	HOME=$(SCRATCH)/test MONO_REGISTRY_PATH=$(SCRATCH)/test/registry \
 	  mono $(TESTBIN)/xunit.console.exe $(TESTBIN)/VerticalAdMigrator.Tests.dll -parallel none -noshadow | tee $(SCRATCH)/test/out.txt
 	@awk '/Total:/ { gsub(",", ""); print "tests: " $$3-$$5-$$7-$$9 " passed, " $$5+$$7 " failed" }' $(SCRATCH)/test/out.txt
+
+# make start: lays out the stand-in source and target installations in .scratch/start (with a
+# registry of their own) and runs the example host on them.
+start: build
+	rm -rf $(SCRATCH)/start && mkdir -p $(SCRATCH)/start/registry
+	export HOME=$(SCRATCH)/start MONO_REGISTRY_PATH=$(SCRATCH)/start/registry \
+	  ADMIGRATOR_PRODUCT_FOLDER=$(SCRATCH)/start/products/target/install; \
+	  source_key=$$(mono $(EXAMPLEBIN)/AcmInstallation.exe $(SCRATCH)/start/products) && \
+	  mono $(EXAMPLEBIN)/ExampleHost.exe "$$source_key"

@@ -72,9 +72,9 @@ namespace VerticalAdMigrator
             curItem.m_strPath = strKey;
 
             if (!curItem.rootProfileNode)
-                curItem.BackupNodeName = strKey.Replace(
-                    "\\Profiles\\",
-                    "\\Profiles - Backup\\");
+                curItem.BackupNodeName = System.Text.RegularExpressions.Regex.Replace(strKey,
+                    "\\\\Profiles\\\\",
+                    "\\Profiles - Backup\\", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             else
                 curItem.BackupNodeName = strKey + " - Backup";
 
@@ -249,7 +249,7 @@ namespace VerticalAdMigrator
             var dstKey = Registry.CurrentUser.OpenSubKey(parentKey, true);
             if (dstKey != null)
             {
-                dstKey.DeleteSubKey(keyName, false);
+                dstKey.DeleteSubKeyTree(keyName, false);
                 dstKey.Close();
                 VertAdMigrator.logger.LogXMLElement(AmLogOperation.Registry, AmLogCategory.DeleteRecursive, @"[" + destRegKey + @"]");
             }

@@ -1,0 +1,71 @@
+// Stand-in for two installed AutoCAD Mechanical releases (the products cannot be had here): lays out
+// a source (R24.0) and a target (R24.1) installation under a folder you give it: the registry keys
+// and values that the plug-in and the host stand-in read, the products' folders and a few user
+// files, and in the target's install folder its identity.ini and the plug-in's AmAdMigrator.xml.
+// Usage: AcmInstallation <folder>   (prints the source product's registry root key)
+using System;
+using System.IO;
+using Microsoft.Win32;
+
+public static class StandInInstallation
+{
+    public const string SourceKey = @"Software\Autodesk\AutoCAD\R24.0\ACAD-4105:409";
+    public const string TargetKey = @"Software\Autodesk\AutoCAD\R24.1\ACAD-5105:409";
+
+    public static int Main(string[] args)
+    {
+        Lay(args[0]);
+        Console.WriteLine(SourceKey);
+        return 0;
+    }
+
+    /// <summary>Lays out both products anew; gives the target's install folder, that of the running product.</summary>
+    public static string Lay(string folder)
+    {
+        folder = Path.GetFullPath(folder).TrimEnd('/') + "/";
+        if (Directory.Exists(folder))
+            Directory.Delete(folder, true);
+        LayProduct(folder + "source/", SourceKey, "2021", "R24.0");
+        string install = LayProduct(folder + "target/", TargetKey, "2022", "R24.1");
+        File.WriteAllText(install + "identity.ini", "[Product]\nProductRegistryRootKey=" + TargetKey + "\n");
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AmAdMigrator.xml"), install + "AmAdMigrator.xml");
+        return install;
+    }
+
+    /// <summary>Folders end in "/", as the plug-in appends names to them.</summary>
+    private static string LayProduct(string root, string key, string year, string release)
+    {
+        string install = root + "install/", roaming = root + "roaming/", local = root + "local/";
+        foreach (string dir in new[] { install, roaming + "Support", local + "Support", local + "Template", local + "Acadm\\Template" })
+            Directory.CreateDirectory(dir);
+        File.WriteAllText(roaming + "Support/acadm.pgp", "aliases of " + year);
+        File.WriteAllText(local + "Support/acadm.mnr", "menu resources of " + year);
+        File.WriteAllText(local + "Acadm\\Template/ACM_ISO.dwt", "ISO template of " + year);
+
+        Registry.LocalMachine.DeleteSubKeyTree(key, false);
+        using (RegistryKey product = Registry.LocalMachine.CreateSubKey(key))
+        {
+            product.SetValue("ProductName", "AutoCAD Mechanical " + year);
+            product.SetValue("ProductNameGlob", "AutoCAD Mechanical " + year);
+            product.SetValue("AcadLocation", root + "install");
+        }
+        Registry.CurrentUser.DeleteSubKeyTree(key, false);
+        using (RegistryKey product = Registry.CurrentUser.CreateSubKey(key))
+        {
+            product.SetValue("RoamableRootFolder", roaming);
+            product.SetValue("LocalRootFolder", local);
+            product.SetValue("AllUsersFolder", root + "allusers/" + release + "/");
+            product.SetValue("PublicFolder", root + "public/" + release + "/");
+            using (RegistryKey profile = product.CreateSubKey(@"Profiles\<<ACADMPP>>"))
+            {
+                profile.CreateSubKey("Acadm").SetValue("Version", "ACM" + year);
+                profile.CreateSubKey("Mcad").SetValue("Version", "MCAD" + year);
+                profile.CreateSubKey("General").SetValue("WSCURRENT", "Mechanical");
+                profile.CreateSubKey("Drawing Window").SetValue("ModelBackground", year == "2021" ? "33,40,48" : "255,255,255");
+                if (year == "2021")
+                    profile.OpenSubKey("General", true).SetValue("ToolPalettePath", roaming + "Support/ToolPalette");
+            }
+        }
+        return install;
+    }
+}
