@@ -16,12 +16,29 @@ public static class ExampleHost
         }
         string sourceKey = args[0];
 
+        string[] profiles = VertAdMigrator.GetProfiles(sourceKey);
         VertAdMigrator.PreProcess(sourceKey, new ArrayList());
-        VertAdMigrator.Start();
-
         // PreProcess publishes the running (target) product's registry root key as ProductRegRoot.
         string targetKey = Environment.GetEnvironmentVariable("ProductRegRoot");
+        var log = new ConsoleLog();
+
+        if (VertAdMigrator.SupportToolPaletteMigration())
+        {
+            foreach (string profile in profiles)
+                VertAdMigrator.GetProfileStorageMigrator(log, sourceKey, targetKey, profile).Migrate();
+        }
+
+        VertAdMigrator.Start();
         Console.WriteLine("Migration log: " + MigUtil.GetRoamableRootFolder(targetKey) + "Migration\\ammigration.xml");
         return 0;
+    }
+
+    /// <summary>The host's log, on the console.</summary>
+    private class ConsoleLog : IFileLog
+    {
+        public void Log(string message)
+        {
+            Console.WriteLine(message);
+        }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for two installed AutoCAD Mechanical releases (the products cannot be had here): lays out
 // a source (R24.0) and a target (R24.1) installation under a folder you give it: the registry keys
 // and values that the plug-in and the host stand-in read, the products' folders and a few user
-// files, and in the target's install folder its identity.ini and the plug-in's AmAdMigrator.xml.
+// files with the profiles' storage, and in the target's install folder its identity.ini and the plug-in's AmAdMigrator.xml.
 // Usage: AcmInstallation <folder>   (prints the source product's registry root key)
 using System;
 using System.IO;
@@ -41,6 +41,10 @@ public static class StandInInstallation
         File.WriteAllText(roaming + "Support/acadm.pgp", "aliases of " + year);
         File.WriteAllText(local + "Support/acadm.mnr", "menu resources of " + year);
         File.WriteAllText(local + "Acadm\\Template/ACM_ISO.dwt", "ISO template of " + year);
+        Directory.CreateDirectory(roaming + "Support/Profiles/<<ACADMPP>>");
+        File.WriteAllText(roaming + "Support/Profiles/<<ACADMPP>>/Profile.aws", year == "2021"
+            ? "<StorageRoot><ToolPaletteScheme Name=\"Mechanical 2021\" /><AuthorPaletteScheme Name=\"My Tools\" /><AcApData><ToolsInfo Catalog=\"My Catalog\" /></AcApData></StorageRoot>"
+            : "<StorageRoot><ToolPaletteScheme Name=\"Mechanical 2022\" /><AcApData /></StorageRoot>");
 
         Registry.LocalMachine.DeleteSubKeyTree(key, false);
         using (RegistryKey product = Registry.LocalMachine.CreateSubKey(key))
