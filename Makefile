@@ -16,7 +16,7 @@ build:
 test: build
 	rm -rf $(SCRATCH)/test && mkdir -p $(SCRATCH)/test/registry
 	HOME=$(SCRATCH)/test MONO_REGISTRY_PATH=$(SCRATCH)/test/registry \
-	  mono $(TESTBIN)/xunit.console.exe $(TESTBIN)/VerticalAdMigrator.Tests.dll -parallel none -noshadow | tee $(SCRATCH)/test/out.txt
+	  mono $(TESTBIN)/xunit.console.exe $(TESTBIN)/VerticalAdMigrator.Tests.dll -parallel none -noappdomain | tee $(SCRATCH)/test/out.txt
 	@awk '/Total:/ { gsub(",", ""); print "tests: " $$3-$$5-$$7-$$9 " passed, " $$5+$$7 " failed" }' $(SCRATCH)/test/out.txt
 
 # make start: lays out the stand-in source and target installations in .scratch/start (with a

@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using Autodesk.AutoCAD.CustomMigrator;
+using Autodesk.AutoCAD.Customization;
 using VerticalAdMigrator;
 
 public static class ExampleHost
@@ -27,6 +28,10 @@ public static class ExampleHost
             foreach (string profile in profiles)
                 VertAdMigrator.GetProfileStorageMigrator(log, sourceKey, targetKey, profile).Migrate();
         }
+
+        var sourceCS = new CustomizationSection(MigUtil.GetRoamableRootFolder(sourceKey) + "Support/acadm.cuix");
+        var targetCS = new CustomizationSection(MigUtil.GetRoamableRootFolder(targetKey) + "Support/acadm.cuix");
+        VertAdMigrator.GetRibbonMigrator(sourceCS, targetCS, log).Migrate();
 
         VertAdMigrator.Start();
         Console.WriteLine("Migration log: " + MigUtil.GetRoamableRootFolder(targetKey) + "Migration\\ammigration.xml");

@@ -34,7 +34,8 @@ namespace Autodesk.AutoCAD.Customization
         public CustomizationSection(string cuiFileName)
         {
             CUIFileName = cuiFileName;
-            document.Load(cuiFileName);
+            using (FileStream file = File.OpenRead(cuiFileName))
+                document.Load(file);
         }
 
         public string CUIFileName { get; }

@@ -20,7 +20,7 @@ namespace VerticalAdMigrator.Tests
             Environment.SetEnvironmentVariable("ADMIGRATOR_PRODUCT_FOLDER", Install);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Environment.SetEnvironmentVariable("ADMIGRATOR_PRODUCT_FOLDER", null);
             Directory.Delete(Folder, true);

@@ -1,7 +1,7 @@
 // Stand-in for two installed AutoCAD Mechanical releases (the products cannot be had here): lays out
 // a source (R24.0) and a target (R24.1) installation under a folder you give it: the registry keys
 // and values that the plug-in and the host stand-in read, the products' folders and a few user
-// files with the profiles' storage, and in the target's install folder its identity.ini and the plug-in's AmAdMigrator.xml.
+// files with the profiles' storage and the ribbon's CUI file, and in the target's install folder its identity.ini and the plug-in's AmAdMigrator.xml.
 // Usage: AcmInstallation <folder>   (prints the source product's registry root key)
 using System;
 using System.IO;
@@ -32,6 +32,39 @@ public static class StandInInstallation
         return install;
     }
 
+    // The users' ribbon in the plain CUI form of stubs/Customization.cs: the source's is customized,
+    // the target's has the new release's element IDs (src/addon/ACADM/VertAdMigratorUidMapping.xml).
+    private const string SourceCui = @"<CustomizationSection>
+  <RibbonPanels>
+    <RibbonPanel UID=""ACM_Panel_Content"" Name=""Content (mine)"" Revision=""1"">
+      <RibbonItem UID=""ACM_Btn_Shaft"" Name=""Shaft Generator"" />
+      <RibbonItem UID=""MY_Btn_Bolt"" Name=""My Bolt Macro"" />
+    </RibbonPanel>
+    <RibbonPanel UID=""MY_Panel_Tools"" Name=""My Tools"" Revision=""1"" />
+  </RibbonPanels>
+  <RibbonTabs>
+    <RibbonTab UID=""ACM_Tab_Home2D"" Name=""Home (mine)"" Revision=""1""><PanelRef Panel=""ACM_Panel_Content"" /><PanelRef Panel=""MY_Panel_Tools"" /></RibbonTab>
+  </RibbonTabs>
+  <ContextualTabStates>
+    <ContextualTabState UID=""ACM_CTS_PartReference"" Name=""Parts (mine)"" Revision=""1"" />
+  </ContextualTabStates>
+</CustomizationSection>";
+
+    private const string TargetCui = @"<CustomizationSection>
+  <RibbonPanels>
+    <RibbonPanel UID=""ACM_Panel_ContentLibrary"" Name=""Content"" Revision=""3"">
+      <RibbonItem UID=""ACM_Btn_Shaft"" Name=""Shaft Generator"" Revision=""3"" />
+      <RibbonItem UID=""ACM_Btn_Library"" Name=""Content Library"" Revision=""3"" />
+    </RibbonPanel>
+  </RibbonPanels>
+  <RibbonTabs>
+    <RibbonTab UID=""ACM_Tab_Home"" Name=""Home"" Revision=""3""><PanelRef Panel=""ACM_Panel_ContentLibrary"" /></RibbonTab>
+  </RibbonTabs>
+  <ContextualTabStates>
+    <ContextualTabState UID=""ACM_CTS_Parts"" Name=""Parts"" Revision=""3"" />
+  </ContextualTabStates>
+</CustomizationSection>";
+
     /// <summary>Folders end in "/", as the plug-in appends names to them.</summary>
     private static string LayProduct(string root, string key, string year, string release)
     {
@@ -45,6 +78,8 @@ public static class StandInInstallation
         File.WriteAllText(roaming + "Support/Profiles/<<ACADMPP>>/Profile.aws", year == "2021"
             ? "<StorageRoot><ToolPaletteScheme Name=\"Mechanical 2021\" /><AuthorPaletteScheme Name=\"My Tools\" /><AcApData><ToolsInfo Catalog=\"My Catalog\" /></AcApData></StorageRoot>"
             : "<StorageRoot><ToolPaletteScheme Name=\"Mechanical 2022\" /><AcApData /></StorageRoot>");
+
+        File.WriteAllText(roaming + "Support/acadm.cuix", year == "2021" ? SourceCui : TargetCui);
 
         Registry.LocalMachine.DeleteSubKeyTree(key, false);
         using (RegistryKey product = Registry.LocalMachine.CreateSubKey(key))
