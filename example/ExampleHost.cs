@@ -1,7 +1,8 @@
 // Example host: does the migration host's part for the plug-in, on the installed products.
-// Usage: ExampleHost <source product registry root key>
+// Usage: ExampleHost <source product registry root key>, or ExampleHost --help
 using System;
 using System.Collections;
+using System.IO;
 using Autodesk.AutoCAD.CustomMigrator;
 using Autodesk.AutoCAD.Customization;
 using VerticalAdMigrator;
@@ -12,8 +13,13 @@ public static class ExampleHost
     {
         if (args.Length != 1)
         {
-            Console.Error.WriteLine("usage: ExampleHost <source product registry root key>");
+            Console.Error.WriteLine("usage: ExampleHost <source product registry root key> | --help");
             return 2;
+        }
+        if (args[0] == "--help")
+        {
+            VertAdMigrator.VerticalHelp(null, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Help", "AdMigrator.htm"), "MigrateCustomSettings");
+            return 0;
         }
         string sourceKey = args[0];
 

@@ -534,7 +534,7 @@ namespace VerticalAdMigrator
             }
             for (int i = 0; i < profiles.Length; i++)
             {
-                if (string.Equals(profiles[i], "<<ACADMPP>>"))
+                if (string.Equals(profiles[i], "<<ACADMPP>>", StringComparison.OrdinalIgnoreCase))
                 {
                     profiles[i] = profiles[0];
                     profiles[0] = "<<ACADMPP>>";
