@@ -1,10 +1,9 @@
-# make test: builds the plug-in, its host stand-in and the tests, and runs the tests under Mono,
-# each run in an empty registry of its own (HOME and MONO_REGISTRY_PATH in a scratch folder).
+# make test: builds the plug-in, its host stand-in, the example host and the tests, and runs the
+# tests under Mono in an empty registry of their own (HOME and MONO_REGISTRY_PATH in a scratch folder).
 SHELL := /bin/bash
 .SHELLFLAGS := -o pipefail -c
 SCRATCH := $(CURDIR)/.scratch
 TESTBIN := tests/bin/Debug/net48
-
 EXAMPLEBIN := example/bin/Debug/net48
 
 .PHONY: build test start
