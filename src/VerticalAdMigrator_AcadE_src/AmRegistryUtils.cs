@@ -196,7 +196,7 @@ namespace VerticalAdMigrator
             foreach (var toDeleteKey in toDelete)
             {
                 keyprofiles.DeleteSubKeyTree(toDeleteKey);
-                VertAdMigrator.logger.LogXMLElement(AmLogOperation.Registry, AmLogCategory.DeleteRecursive, @"Delete registry key: [" + destProductInfo.m_regRootKey + @"\Profiles" + toDeleteKey + @"]");
+                VertAdMigrator.logger.LogXMLElement(AmLogOperation.Registry, AmLogCategory.DeleteRecursive, @"Delete registry key: [" + destProductInfo.m_regRootKey + @"\Profiles\" + toDeleteKey + @"]");
             }
             keyprofiles.Close();
             VertAdMigrator.logger.LogXMLElement(AmLogOperation.Registry, AmLogCategory.Info, "Finish registry profiles cleanup");
