@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
@@ -56,17 +57,7 @@ namespace VerticalAdMigrator.Tests
             WriteRules(@"<RegRule><RegKey>General</RegKey><ValueName>A</ValueName><Action>Overwrite</Action></RegRule>
                 <RegRule><RegKey>Colors</RegKey><Action>Overwrite</Action></RegRule>
                 <RegRule><RegKey>Dialogs</RegKey><Action recursive=""1"">Overwrite</Action></RegRule>");
-            using (RegistryKey general = SourceProfile("General"))
-            {
-                general.SetValue("A", "source");
-                general.SetValue("B", "source");
-            }
-            using (RegistryKey colors = SourceProfile("Colors"))
-            {
-                colors.SetValue("X", "source");
-                colors.CreateSubKey("Sub").SetValue("V", "source");
-            }
-            SourceProfile(@"Dialogs\Open").SetValue("Size", "source");
+            WriteGeneralColorsAndDialogs(subKey => SourceProfile(subKey), "source");
             using (RegistryKey general = TargetProfile("General"))
             {
                 general.SetValue("A", "target");
@@ -92,17 +83,7 @@ namespace VerticalAdMigrator.Tests
             WriteRules(@"<RegRule><RegKey>General</RegKey><ValueName>A</ValueName><Action>Delete</Action></RegRule>
                 <RegRule><RegKey>Colors</RegKey><Action>Delete</Action></RegRule>
                 <RegRule><RegKey>Dialogs</RegKey><Action recursive=""1"">Delete</Action></RegRule>");
-            using (RegistryKey general = TargetProfile("General"))
-            {
-                general.SetValue("A", "target");
-                general.SetValue("B", "target");
-            }
-            using (RegistryKey colors = TargetProfile("Colors"))
-            {
-                colors.SetValue("X", "target");
-                colors.CreateSubKey("Sub").SetValue("V", "target");
-            }
-            TargetProfile(@"Dialogs\Open").SetValue("Size", "target");
+            WriteGeneralColorsAndDialogs(subKey => TargetProfile(subKey), "target");
 
             Migrate();
 
@@ -111,6 +92,22 @@ namespace VerticalAdMigrator.Tests
             Assert.Null(TargetValue("Colors", "X"));
             Assert.Equal("target", TargetValue(@"Colors\Sub", "V"));
             Assert.Null(TargetProfile("").OpenSubKey("Dialogs"));
+        }
+
+        /// <summary>General A and B, Colors X with Sub\V, Dialogs\Open Size: all set to value in the profile.</summary>
+        private static void WriteGeneralColorsAndDialogs(Func<string, RegistryKey> profile, string value)
+        {
+            using (RegistryKey general = profile("General"))
+            {
+                general.SetValue("A", value);
+                general.SetValue("B", value);
+            }
+            using (RegistryKey colors = profile("Colors"))
+            {
+                colors.SetValue("X", value);
+                colors.CreateSubKey("Sub").SetValue("V", value);
+            }
+            profile(@"Dialogs\Open").SetValue("Size", value);
         }
 
         [Theory]
