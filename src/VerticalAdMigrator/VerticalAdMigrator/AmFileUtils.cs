@@ -7,14 +7,14 @@ namespace VerticalAdMigrator
 {
     class AmFileUtils
     {
-        public static void CopyDirAndFile(string source, string target, bool overwrite)
+        public static bool CopyDirAndFile(string source, string target, bool overwrite)
         {
             try
             {
 
                 if (!Directory.Exists(source))
                 {
-                    return;
+                    return true;
                 }
                 if (Directory.Exists(target) && overwrite)
                 {
@@ -47,13 +47,18 @@ namespace VerticalAdMigrator
                     string subdirName = Path.GetFileName(subdir);
                     string src = Path.Combine(source, subdirName);
                     string desc = Path.Combine(target, subdirName);
-                    CopyDirAndFile(src, desc, overwrite);
+                    if (!CopyDirAndFile(src, desc, overwrite))
+                    {
+                        return false;
+                    }
                 }
             }
             catch
             {
                 MessageBox.Show("Error in copying folder from \"" + source + "\" to \"" + target + "\"", "Folder Copy Error");
+                return false;
             }
+            return true;
         }
 
         /// <summary>
@@ -177,7 +182,10 @@ namespace VerticalAdMigrator
                     {
                         VertAdMigrator.logger.LogXMLElement(AmLogOperation.Folder, AmLogCategory.Backup, "\"" + dir + "\"");
                         string backupDir = dir + "_backup";
-                        CopyDirAndFile(dir, backupDir, true);
+                        if (!CopyDirAndFile(dir, backupDir, true))
+                        {
+                            return;
+                        }
                     }
                     dirInfo.Delete(true);
                     VertAdMigrator.logger.LogXMLElement(AmLogOperation.Folder, AmLogCategory.Delete, "\"" + dir + "\"");

@@ -203,7 +203,7 @@ namespace VerticalAdMigrator
                         string tempPath = Path.GetFileName(dir);
                         string sourceDir = Path.Combine(source, tempPath);
                         string targetDir = Path.Combine(target, tempPath);
-                        CopyDirectoryAndFile(sourceDir, targetDir, overwriteTarget);
+                        CopyDirectoryAndFile(sourceDir, targetDir, overwriteTarget, logger);
                     }
                 }
                 catch (Exception e)
