@@ -121,15 +121,19 @@ namespace VerticalAdMigrator.Tests
         }
 
         [Theory]
-        [InlineData(false, true)]
-        [InlineData(true, false)]
-        public void PartWithoutItsImageOrDrawing_NotCopied(bool image, bool drawing)
+        [InlineData(false, true, false)]
+        [InlineData(true, false, false)]
+        [InlineData(false, true, true)]
+        public void PartWithoutItsImageOrDrawing_NotCopied_AndDestinationPartOfSameGuidKept(bool image, bool drawing, bool destPart)
         {
-            WritePart(Src, "bolt", true, image, drawing);
+            Guid id = WritePart(Src, "bolt", true, image, drawing);
+            if (destPart)
+                WritePart(Dst, "oldbolt", false, guid: id);
 
             MigrateFiles();
 
             Assert.False(File.Exists(Dst + "bolt.xml"));
+            Assert.Equal(destPart, File.Exists(Dst + "oldbolt.xml"));
         }
 
         [Fact]

@@ -216,7 +216,11 @@ namespace VerticalAdMigrator
           else
           {
             DoRemoveFile(destPart.Filename);
-            DoCopyPartFile(p, sourceAPCFolder, destAPCFolder);
+            if (!DoCopyPartFile(p, sourceAPCFolder, destAPCFolder))
+            {
+              // nothing replaced it: bring the destination part back
+              File.Move(string.Format("{0}.del", destPart.Filename), destPart.Filename);
+            }
             TheLogger.LogMigratePartFile(p.Filename);
           }
         }

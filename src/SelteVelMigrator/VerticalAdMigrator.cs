@@ -610,6 +610,10 @@ namespace VerticalAdMigrator
         private string[] getDesktopPaths(string sCookie)
         {
             string[] rPath = new String[nFolders];
+            for (int i = 0; i < nFolders; i++)
+            {
+                rPath[i] = "";    // a missing desktop key leaves its paths empty
+            }
 
             log(2, "getDesktopPaths(): sCookie = {0}", sCookie);
 
