@@ -184,7 +184,7 @@ namespace VerticalAdMigrator
 
         public bool RestoreCatalogRegistryFromBackup(string strProfileProdName)
         {
-            if (CurProdRegKeyName == null || CurProdRegKeyName.Length == 0 || m_prodCatalogRegKeyBackMap.Count == 0)
+            if (CurProdRegKeyName == null || CurProdRegKeyName.Length == 0 || m_prodCatalogRegKeyBackMap == null || m_prodCatalogRegKeyBackMap.Count == 0)
             {
                 return false;
             }
@@ -233,7 +233,7 @@ namespace VerticalAdMigrator
 
         public bool RestorePartBaseFromBackup(string strProfileProdName)
         {
-            if (CurProdRegKeyName == null || CurProdRegKeyName.Length == 0 || m_partBaseRegKeyBackupMap.Count == 0)
+            if (CurProdRegKeyName == null || CurProdRegKeyName.Length == 0 || m_partBaseRegKeyBackupMap == null || m_partBaseRegKeyBackupMap.Count == 0)
             {
                 return false;
             }
@@ -305,9 +305,9 @@ namespace VerticalAdMigrator
 
         public override bool Restore(string strProfileName)
         {
-            RestoreCatalogRegistryFromBackup(strProfileName);
-            RestorePartBaseFromBackup(strProfileName);
-            return true;
+            bool bRet = RestoreCatalogRegistryFromBackup(strProfileName);
+            bRet = RestorePartBaseFromBackup(strProfileName) && bRet;
+            return bRet;
         }
     }
 }

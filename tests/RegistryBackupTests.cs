@@ -15,6 +15,10 @@ namespace VerticalAdMigrator.Tests
             using (RegistryKey catalog = Registry.CurrentUser.CreateSubKey(parent + @"\Catalog"))
             {
                 catalog.SetValue("Name", "Parts");
+                catalog.SetValue("Count", 2, RegistryValueKind.DWord);
+                catalog.SetValue("Size", 5L, RegistryValueKind.QWord);
+                catalog.SetValue("Flags", new byte[] { 1, 2 }, RegistryValueKind.Binary);
+                catalog.SetValue("Groups", new[] { "Pipe", "Duct" }, RegistryValueKind.MultiString);
                 using (RegistryKey sub = catalog.CreateSubKey("Mechanical"))
                     sub.SetValue("Path0", "mech.apc");
                 using (RegistryKey sub = catalog.CreateSubKey("Electrical"))
@@ -29,6 +33,10 @@ namespace VerticalAdMigrator.Tests
                 backup.RestoreCatalogRegistryFromBackupTree(parentKey);
 
             Assert.Equal("Parts", Registry.CurrentUser.OpenSubKey(parent + @"\Catalog").GetValue("Name"));
+            Assert.Equal(2, Registry.CurrentUser.OpenSubKey(parent + @"\Catalog").GetValue("Count"));
+            Assert.Equal(5L, Registry.CurrentUser.OpenSubKey(parent + @"\Catalog").GetValue("Size"));
+            Assert.Equal(new byte[] { 1, 2 }, Registry.CurrentUser.OpenSubKey(parent + @"\Catalog").GetValue("Flags"));
+            Assert.Equal(new[] { "Pipe", "Duct" }, Registry.CurrentUser.OpenSubKey(parent + @"\Catalog").GetValue("Groups"));
             Assert.Equal("mech.apc", Registry.CurrentUser.OpenSubKey(parent + @"\Catalog\Mechanical").GetValue("Path0"));
             Assert.Equal("elec.apc", Registry.CurrentUser.OpenSubKey(parent + @"\Catalog\Electrical").GetValue("Path0"));
         }

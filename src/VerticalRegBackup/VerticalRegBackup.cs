@@ -13,13 +13,13 @@ namespace VerticalRegBackup
 		public RegItem() 
 		{
 			m_strName = "";
-			m_dictValue = new Dictionary<string, string>();
+			m_dictValue = new Dictionary<string, object>();
 			m_strPath = "";
 		}
 
 		public string m_strName { get; set; }
 
-		public Dictionary<string, string> m_dictValue { get; set; }	// Values: strValueName, strValueData
+		public Dictionary<string, object> m_dictValue { get; set; }	// Values: strValueName, strValueData
 
 		public string m_strPath { get; set; } // here, path based on HKCU
 	}
@@ -271,7 +271,7 @@ namespace VerticalRegBackup
 			{
 				foreach (string strValue in strValueList)
 				{
-					string strValueData = RegKey.GetValue(strValue) as String;
+					object strValueData = RegKey.GetValue(strValue);
 					item.m_dictValue.Add(strValue, strValueData);
 				}
 			}
@@ -323,8 +323,11 @@ namespace VerticalRegBackup
 			{
 				foreach (string strValueName in item.m_dictValue.Keys)
 				{
-					string strValueData = item.m_dictValue[strValueName];
-					tempKey.SetValue(strValueName, strValueData);
+					object strValueData = item.m_dictValue[strValueName];
+					if (strValueData is long)
+						tempKey.SetValue(strValueName, strValueData, RegistryValueKind.QWord);
+					else
+						tempKey.SetValue(strValueName, strValueData);
 				}
 			}
 
