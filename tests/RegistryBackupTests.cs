@@ -32,11 +32,14 @@ namespace VerticalAdMigrator.Tests
             using (RegistryKey parentKey = Registry.CurrentUser.OpenSubKey(parent, true))
                 backup.RestoreCatalogRegistryFromBackupTree(parentKey);
 
-            Assert.Equal("Parts", Registry.CurrentUser.OpenSubKey(parent + @"\Catalog").GetValue("Name"));
-            Assert.Equal(2, Registry.CurrentUser.OpenSubKey(parent + @"\Catalog").GetValue("Count"));
-            Assert.Equal(5L, Registry.CurrentUser.OpenSubKey(parent + @"\Catalog").GetValue("Size"));
-            Assert.Equal(new byte[] { 1, 2 }, Registry.CurrentUser.OpenSubKey(parent + @"\Catalog").GetValue("Flags"));
-            Assert.Equal(new[] { "Pipe", "Duct" }, Registry.CurrentUser.OpenSubKey(parent + @"\Catalog").GetValue("Groups"));
+            using (RegistryKey catalog = Registry.CurrentUser.OpenSubKey(parent + @"\Catalog"))
+            {
+                Assert.Equal("Parts", catalog.GetValue("Name"));
+                Assert.Equal(2, catalog.GetValue("Count"));
+                Assert.Equal(5L, catalog.GetValue("Size"));
+                Assert.Equal(new byte[] { 1, 2 }, catalog.GetValue("Flags"));
+                Assert.Equal(new[] { "Pipe", "Duct" }, catalog.GetValue("Groups"));
+            }
             Assert.Equal("mech.apc", Registry.CurrentUser.OpenSubKey(parent + @"\Catalog\Mechanical").GetValue("Path0"));
             Assert.Equal("elec.apc", Registry.CurrentUser.OpenSubKey(parent + @"\Catalog\Electrical").GetValue("Path0"));
         }

@@ -215,11 +215,11 @@ namespace VerticalAdMigrator
           }
           else
           {
-            DoRemoveFile(destPart.Filename);
+            string removedFileName = DoRemoveFile(destPart.Filename);
             if (!DoCopyPartFile(p, sourceAPCFolder, destAPCFolder))
             {
               // nothing replaced it: bring the destination part back
-              File.Move(string.Format("{0}.del", destPart.Filename), destPart.Filename);
+              File.Move(removedFileName, destPart.Filename);
             }
             TheLogger.LogMigratePartFile(p.Filename);
           }
@@ -274,7 +274,7 @@ namespace VerticalAdMigrator
       }
     }
 
-    protected void DoRemoveFile(string theFileName)
+    protected string DoRemoveFile(string theFileName)
     {
       // renames the file
       string new_file_name = string.Format("{0}.del", theFileName);
@@ -282,6 +282,7 @@ namespace VerticalAdMigrator
       File.Delete(new_file_name);
       // renames the file
       File.Move(theFileName, new_file_name);
+      return new_file_name;
     }
 
     protected bool DoCopyPartFile(Part part, string sourceAPCFolder, string destAPCFolder)
