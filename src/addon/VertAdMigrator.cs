@@ -547,7 +547,7 @@ namespace VerticalAdMigrator
     }
 
     /// <summary>
-    /// 소스 제품의 UID 매핑 XML을 읽어 이전 UID와 새 UID를 서로 변환합니다.
+    /// Reads the source product's UID mapping XML and translates old UIDs to new ones and back.
     /// </summary>
     internal class VertAdMigratorUidMappingReader
     {

@@ -34,7 +34,7 @@ namespace VerticalAdMigrator
 
 
 
-        // UID 매핑은 ACADM CUI에만 적용합니다.
+        // UID mapping applies to the ACADM CUI only.
         protected override string GetMappingOldElementID(string sMappedNewId)
         {
             return IsAcadmCUI() ? mappingReader.GetOldMappingId(sMappedNewId) : sMappedNewId;
@@ -45,7 +45,7 @@ namespace VerticalAdMigrator
             return IsAcadmCUI() ? mappingReader.GetNewMappingId(sMappedOldId) : sMappedOldId;
         }
 
-        // 소스 CUI가 ACADM인지 판단 (파일 이름 또는 상위 폴더 이름이 "acadm"이면 ACADM CUI)
+        // Whether the source CUI is the ACADM CUI (its file name or its parent folder name is "acadm")
         protected bool IsAcadmCUI()
         {
             string parentFolder = GetParentFolderName(SourceCS.CUIFileName);
