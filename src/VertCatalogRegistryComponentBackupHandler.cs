@@ -22,7 +22,7 @@ namespace VerticalAdMigrator
                 m_vertRegBackup = null;
             }
 
-            public string m_strKey1 { get; set; }
+            public string m_strKey { get; set; }
             public VerticalRegBackup.VerticalRegKeyBackup m_vertRegBackup { get; set; }
         }
 
@@ -106,7 +106,7 @@ namespace VerticalAdMigrator
                         if (keyName.Contains(CATALOG))
                         {
                             pCatalogSubKey = (pRegKeyProfilePreferences.OpenSubKey(keyName));
-                            vertkeyValue.m_strKey1 = keyName;
+                            vertkeyValue.m_strKey = keyName;
                             break;
                         }
                     }

@@ -172,10 +172,10 @@ namespace VerticalAdMigrator
                     m_strSourceUserFolder += '\\';
                 }
             }
-            var reg1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_strTargetProductRegKey);
-            if (reg1 != null)
+            var targetReg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_strTargetProductRegKey);
+            if (targetReg != null)
             {
-                m_strTargetUserFolder = reg1.GetValue(USERROOTFOLDER).ToString();
+                m_strTargetUserFolder = targetReg.GetValue(USERROOTFOLDER).ToString();
                 m_strTargetUserFolder = m_strTargetUserFolder.ToLower();
                 m_strTargetUserFolder = m_strTargetUserFolder.Replace('/', '\\');
                 if (!m_strTargetUserFolder.EndsWith("\\", StringComparison.Ordinal))
@@ -471,11 +471,11 @@ namespace VerticalAdMigrator
         {
             VertContentCatalogMigratorConfig.ActionGroup package = new VertContentCatalogMigratorConfig.ActionGroup();
             
-            VertContentCatalogMigratorConfig.FilesAction action1 = new VertContentCatalogMigratorConfig.FilesAction();
-            action1.SourceAPC = strSourceApc;
-            action1.DestinationAPC = strTargetApc;
+            VertContentCatalogMigratorConfig.FilesAction filesAction = new VertContentCatalogMigratorConfig.FilesAction();
+            filesAction.SourceAPC = strSourceApc;
+            filesAction.DestinationAPC = strTargetApc;
 
-            package.Actions.Add(action1);
+            package.Actions.Add(filesAction);
 
             m_apcMigrateConfig.ActionGroups.Add(package);
         }
@@ -512,11 +512,11 @@ namespace VerticalAdMigrator
         {
             VertContentCatalogMigratorConfig.ActionGroup package = new VertContentCatalogMigratorConfig.ActionGroup();
 
-            VertContentCatalogMigratorConfig.RegAction action1 = new VertContentCatalogMigratorConfig.RegAction();
-            action1.Fullname = GetAPCFileRegKey(m_strSourceRegKeyRoot, m_strTargetRegKeyRoot, m_sourceRegApcFileMap[strSourceApc]);
-            action1.Value = strSourceApc;
+            VertContentCatalogMigratorConfig.RegAction regAction = new VertContentCatalogMigratorConfig.RegAction();
+            regAction.Fullname = GetAPCFileRegKey(m_strSourceRegKeyRoot, m_strTargetRegKeyRoot, m_sourceRegApcFileMap[strSourceApc]);
+            regAction.Value = strSourceApc;
 
-            package.Actions.Add(action1);
+            package.Actions.Add(regAction);
 
             m_apcMigrateConfig.ActionGroups.Add(package);
         }
@@ -530,16 +530,16 @@ namespace VerticalAdMigrator
 
             VertContentCatalogMigratorConfig.ActionGroup package = new VertContentCatalogMigratorConfig.ActionGroup();
 
-            VertContentCatalogMigratorConfig.RegAction action1 = new VertContentCatalogMigratorConfig.RegAction();
-            action1.Fullname = GetAPCFileRegKey(m_strSourceRegKeyRoot, m_strTargetRegKeyRoot, m_sourceRegApcFileMap[strSourceApc]);
-            action1.Value = strTargetApcFile;
+            VertContentCatalogMigratorConfig.RegAction regAction = new VertContentCatalogMigratorConfig.RegAction();
+            regAction.Fullname = GetAPCFileRegKey(m_strSourceRegKeyRoot, m_strTargetRegKeyRoot, m_sourceRegApcFileMap[strSourceApc]);
+            regAction.Value = strTargetApcFile;
 
-            VertContentCatalogMigratorConfig.FilesAction action2 = new VertContentCatalogMigratorConfig.FilesAction();
-            action2.SourceAPC = strSourceApc;
-            action2.DestinationAPC = strTargetApcFile;
+            VertContentCatalogMigratorConfig.FilesAction filesAction = new VertContentCatalogMigratorConfig.FilesAction();
+            filesAction.SourceAPC = strSourceApc;
+            filesAction.DestinationAPC = strTargetApcFile;
 
-            package.Actions.Add(action1);
-            package.Actions.Add(action2);
+            package.Actions.Add(regAction);
+            package.Actions.Add(filesAction);
 
             m_apcMigrateConfig.ActionGroups.Add(package);
         }
@@ -556,20 +556,20 @@ namespace VerticalAdMigrator
 
             VertContentCatalogMigratorConfig.ActionGroup package = new VertContentCatalogMigratorConfig.ActionGroup();
 
-            VertContentCatalogMigratorConfig.RegAction action1 = new VertContentCatalogMigratorConfig.RegAction();
-            action1.Fullname = GetAPCFileRegKey(m_strSourceRegKeyRoot, m_strTargetRegKeyRoot, m_sourceRegApcFileMap[strSourceApc]);
-            action1.Value = strSourceApc;
+            VertContentCatalogMigratorConfig.RegAction regAction = new VertContentCatalogMigratorConfig.RegAction();
+            regAction.Fullname = GetAPCFileRegKey(m_strSourceRegKeyRoot, m_strTargetRegKeyRoot, m_sourceRegApcFileMap[strSourceApc]);
+            regAction.Value = strSourceApc;
 
-            package.Actions.Add(action1);
+            package.Actions.Add(regAction);
             
             if (bNeedUpdateApc)
             {
-                VertContentCatalogMigratorConfig.FilesAction action2 = new VertContentCatalogMigratorConfig.FilesAction();
-                action2.SourceAPC = strTargetApc;
-                action2.DestinationAPC = strSourceApc;
-                action2.MigrateAllSourceParts = true;
+                VertContentCatalogMigratorConfig.FilesAction filesAction = new VertContentCatalogMigratorConfig.FilesAction();
+                filesAction.SourceAPC = strTargetApc;
+                filesAction.DestinationAPC = strSourceApc;
+                filesAction.MigrateAllSourceParts = true;
 
-                package.Actions.Add(action2);
+                package.Actions.Add(filesAction);
             }
 
             m_apcMigrateConfig.ActionGroups.Add(package);

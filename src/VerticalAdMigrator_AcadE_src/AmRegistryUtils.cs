@@ -402,27 +402,22 @@ namespace VerticalAdMigrator
             // memory allocations for this function
             object obj;
             RegistryKey srcPtr, newPtr;
-            String strSrcValName, strSrcSubKeyName;
 
             // allocate them
             srcPtr = null;
             newPtr = null;
 
             // first get all the values contained within the source key
-            foreach (String strSrcValueName in Source.GetValueNames())
+            foreach (String strSrcValName in Source.GetValueNames())
             {
-                strSrcValName = strSrcValueName;
-
                 obj = Source.GetValue(strSrcValName);
                 if (obj != null)
                     Target.SetValue(strSrcValName, obj);
             }
 
             // now get all of the sub keys
-            foreach (String strSrcSubKeyName1 in Source.GetSubKeyNames())
+            foreach (String strSrcSubKeyName in Source.GetSubKeyNames())
             {
-                strSrcSubKeyName = strSrcSubKeyName1;
-
                 srcPtr = Source.OpenSubKey(strSrcSubKeyName);
                 newPtr = Target.CreateSubKey(strSrcSubKeyName);
                 CloneKey(srcPtr, newPtr);

@@ -19,7 +19,7 @@ namespace VerticalRegBackup
 
 		public string m_strName { get; set; }
 
-		public Dictionary<string, object> m_dictValue { get; set; }	// Values: strValueName, strValueData
+		public Dictionary<string, object> m_dictValue { get; set; }	// Values: strValueName, valueData
 
 		public string m_strPath { get; set; } // here, path based on HKCU
 	}
@@ -245,7 +245,7 @@ namespace VerticalRegBackup
 			//Initialize
 			m_tree = new RegItemTree();
 			m_treeIterator = new RegItemTreeIterator(m_tree);
-			bool bRes = m_treeIterator.InitIterator();
+			m_treeIterator.InitIterator();
 			CreateBackupRegTreeRecursive(RegKey);
 		}
 
@@ -256,8 +256,8 @@ namespace VerticalRegBackup
 			item.m_strName = RegKey.Name;
 			string strPath = RegKey.Name;
 			string strPreFix = Registry.CurrentUser.ToString();
-			int illLoc = strPath.IndexOf(strPreFix, StringComparison.Ordinal);
-			if (illLoc == 0)
+			int prefixLoc = strPath.IndexOf(strPreFix, StringComparison.Ordinal);
+			if (prefixLoc == 0)
 			{
 				//found HKEY_CURRENT_USER in path
 				strPath = strPath.Substring(strPreFix.Length);
@@ -271,8 +271,8 @@ namespace VerticalRegBackup
 			{
 				foreach (string strValue in strValueList)
 				{
-					object strValueData = RegKey.GetValue(strValue);
-					item.m_dictValue.Add(strValue, strValueData);
+					object valueData = RegKey.GetValue(strValue);
+					item.m_dictValue.Add(strValue, valueData);
 				}
 			}
 
@@ -323,11 +323,11 @@ namespace VerticalRegBackup
 			{
 				foreach (string strValueName in item.m_dictValue.Keys)
 				{
-					object strValueData = item.m_dictValue[strValueName];
-					if (strValueData is long)
-						tempKey.SetValue(strValueName, strValueData, RegistryValueKind.QWord);
+					object valueData = item.m_dictValue[strValueName];
+					if (valueData is long)
+						tempKey.SetValue(strValueName, valueData, RegistryValueKind.QWord);
 					else
-						tempKey.SetValue(strValueName, strValueData);
+						tempKey.SetValue(strValueName, valueData);
 				}
 			}
 

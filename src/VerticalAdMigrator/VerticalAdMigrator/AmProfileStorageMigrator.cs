@@ -33,8 +33,8 @@ namespace VerticalAdMigrator
             XmlNode srcAcAppDataSectionNode = SrcParser.AcApDataSection;
             if (srcAcAppDataSectionNode != null)
             {
-                XmlNode toolsInfoNode1 = srcAcAppDataSectionNode.SelectSingleNode("ToolsInfo");
-                if (toolsInfoNode1 != null)
+                XmlNode srcToolsInfoNode = srcAcAppDataSectionNode.SelectSingleNode("ToolsInfo");
+                if (srcToolsInfoNode != null)
                 {
                     XmlNode dstAcAppDataSectionNode = DstParser.GetAcApDataSection();
                     if (dstAcAppDataSectionNode == null)
@@ -42,15 +42,15 @@ namespace VerticalAdMigrator
                         return;
                     }
 
-                    XmlNode toolsInfoNode2 = dstAcAppDataSectionNode.SelectSingleNode("ToolsInfo");
-                    if (toolsInfoNode2 == null)
+                    XmlNode dstToolsInfoNode = dstAcAppDataSectionNode.SelectSingleNode("ToolsInfo");
+                    if (dstToolsInfoNode == null)
                     {
-                        XmlNode toolsInfoNode3 = DstParser.XmlDoc.ImportNode(toolsInfoNode1, true);
-                        dstAcAppDataSectionNode.AppendChild(toolsInfoNode3);
+                        XmlNode importedToolsInfoNode = DstParser.XmlDoc.ImportNode(srcToolsInfoNode, true);
+                        dstAcAppDataSectionNode.AppendChild(importedToolsInfoNode);
                     }
                     else
                     {
-                        dstAcAppDataSectionNode.ReplaceChild(DstParser.XmlDoc.ImportNode(toolsInfoNode1, true), toolsInfoNode2);
+                        dstAcAppDataSectionNode.ReplaceChild(DstParser.XmlDoc.ImportNode(srcToolsInfoNode, true), dstToolsInfoNode);
                     }
 
                     LogHelper.LogMessage("Tools Info are migrated.");
@@ -73,15 +73,15 @@ namespace VerticalAdMigrator
 
                 if (paletteSchemesNode != null)
                 {
-                    XmlNode paletteSchemesNode1 = DstParser.XmlDoc.ImportNode(paletteSchemesNode, true);
-                    XmlNode paletteSchemesNode2 = dstStorageRootNode.SelectSingleNode("ToolPaletteScheme");
-                    if (paletteSchemesNode2 == null)
+                    XmlNode importedSchemesNode = DstParser.XmlDoc.ImportNode(paletteSchemesNode, true);
+                    XmlNode dstSchemesNode = dstStorageRootNode.SelectSingleNode("ToolPaletteScheme");
+                    if (dstSchemesNode == null)
                     {
-                        dstStorageRootNode.AppendChild(paletteSchemesNode1);
+                        dstStorageRootNode.AppendChild(importedSchemesNode);
                     }
                     else
                     {
-                        dstStorageRootNode.ReplaceChild(paletteSchemesNode1, paletteSchemesNode2);
+                        dstStorageRootNode.ReplaceChild(importedSchemesNode, dstSchemesNode);
                     }
 
                     LogHelper.LogMessage("Tool Palette Schemes are migrated.");
@@ -93,15 +93,15 @@ namespace VerticalAdMigrator
 
                 if (authorPaletteSchemesNode != null)
                 {
-                    XmlNode paletteSchemesNode1 = DstParser.XmlDoc.ImportNode(authorPaletteSchemesNode, true);
-                    XmlNode paletteSchemesNode2 = dstStorageRootNode.SelectSingleNode("AuthorPaletteScheme");
-                    if (paletteSchemesNode2 == null)
+                    XmlNode importedSchemesNode = DstParser.XmlDoc.ImportNode(authorPaletteSchemesNode, true);
+                    XmlNode dstSchemesNode = dstStorageRootNode.SelectSingleNode("AuthorPaletteScheme");
+                    if (dstSchemesNode == null)
                     {
-                        dstStorageRootNode.AppendChild(paletteSchemesNode1);
+                        dstStorageRootNode.AppendChild(importedSchemesNode);
                     }
                     else
                     {
-                        dstStorageRootNode.ReplaceChild(paletteSchemesNode1, paletteSchemesNode2);
+                        dstStorageRootNode.ReplaceChild(importedSchemesNode, dstSchemesNode);
                     }
 
                     LogHelper.LogMessage("Author Palette Schemes are migrated.");

@@ -799,9 +799,9 @@ namespace VerticalAdMigrator
                 
         protected override bool MigrateCatalogSet(CatalogSet sourceCatalogSet, CatalogSet targetCatalogSet)
         {
-            String strhho = Properties.Resources.CBMigrationRibbonTools;
-            RemoveCatalogItem(sourceCatalogSet, strhho); // never migrate Ribbon Tools.atc after Migrate
-            RemoveCatalogItem(targetCatalogSet, strhho); // never migrate Ribbon Tools.atc at all
+            String strRibbonTools = Properties.Resources.CBMigrationRibbonTools;
+            RemoveCatalogItem(sourceCatalogSet, strRibbonTools); // never migrate Ribbon Tools.atc after Migrate
+            RemoveCatalogItem(targetCatalogSet, strRibbonTools); // never migrate Ribbon Tools.atc at all
             bool result = base.MigrateCatalogSet(sourceCatalogSet, targetCatalogSet);
             string[] aPaths = sourceCatalogSet.CatalogPath.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string aPath in aPaths)
@@ -848,10 +848,10 @@ namespace VerticalAdMigrator
                     }
                     return string.Empty;
                 }
-                string profileFolder2 = profileFolder(TargetProductInfo, m_strProfileName);
-                if (profileFolder2 != null)
+                string targetProfileFolder = profileFolder(TargetProductInfo, m_strProfileName);
+                if (targetProfileFolder != null)
                 {
-                    return new DirectoryInfo(profileFolder2).FullName;
+                    return new DirectoryInfo(targetProfileFolder).FullName;
                 }
             }
             return base.TranslateSourcePathToTargetPath(schemeName, sourcePath);
