@@ -69,16 +69,16 @@ namespace VerticalAdMigrator
 
         private List<RegKeyRecord> m_arrRegKeyRecords;
 
-        static private VertCustomizedCatalogRegistryKeyBackupHandler pInstnace = null;
+        static private VertCustomizedCatalogRegistryKeyBackupHandler pInstance = null;
         public static VertCustomizedCatalogRegistryKeyBackupHandler instance
         {
             get
             {
-                if (pInstnace == null)
+                if (pInstance == null)
                 {
-                    pInstnace = new VertCustomizedCatalogRegistryKeyBackupHandler();
+                    pInstance = new VertCustomizedCatalogRegistryKeyBackupHandler();
                 }
-                return pInstnace;
+                return pInstance;
             }
         }
 

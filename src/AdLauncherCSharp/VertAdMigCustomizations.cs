@@ -24,10 +24,10 @@ namespace VerticalAdMigrator
     /// <summary>
     /// Customized
     /// </summary>
-    public static bool isPureAutoCADProfile(string srtProdRegKey, string strProfile)
+    public static bool isPureAutoCADProfile(string strProdRegKey, string strProfile)
     {
       bool isPureAutoCad = true; // AutoCAD copy pure autocad type profiles
-      string subKeyPath = Path.Combine(srtProdRegKey, "Profiles", strProfile);
+      string subKeyPath = Path.Combine(strProdRegKey, "Profiles", strProfile);
       RegistryKey profileKey = Registry.CurrentUser.OpenSubKey(subKeyPath);
       if (profileKey == null)
         return isPureAutoCad;
@@ -44,11 +44,11 @@ namespace VerticalAdMigrator
       return isPureAutoCad;
     }
 
-    public static bool isShippedProfile(string srtProdRegKey, string strProfile)
+    public static bool isShippedProfile(string strProdRegKey, string strProfile)
     {
       bool bShipped = false;
       // "{0}\\AutoCAD\\{1}\\R19.1\\zhs-CN\\Profiles"
-      string subKeyPath = Path.Combine(srtProdRegKey, "Profiles", strProfile);
+      string subKeyPath = Path.Combine(strProdRegKey, "Profiles", strProfile);
       RegistryKey profileKey = Registry.LocalMachine.OpenSubKey(subKeyPath);
       if (profileKey != null)
       {

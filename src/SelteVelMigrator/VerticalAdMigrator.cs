@@ -313,14 +313,14 @@ namespace VerticalAdMigrator
                 && sSrcProdNameShort.Length > 0
                 && sTgtProdNameShort.Length > 0)
             {
-                string sMybePath = sPath;
+                string sMaybePath = sPath;
 
                 if (sPath.ToLower().Contains(sSrcProdNameShort.ToLower()))
                 {
-                    sMybePath = sPath.Replace(sSrcProdNameShort, sTgtProdNameShort);
+                    sMaybePath = sPath.Replace(sSrcProdNameShort, sTgtProdNameShort);
 
-                    if (pathExists(sMybePath))
-                        return sMybePath;
+                    if (pathExists(sMaybePath))
+                        return sMaybePath;
                     else
                         return sPath;
                 }
@@ -341,13 +341,13 @@ namespace VerticalAdMigrator
                 && sSrcAllUsersLoc.Length > 0
                 && sTgtAllUsersLoc.Length > 0)
             { 
-                string sMybePath = sPath;
+                string sMaybePath = sPath;
 
 	            if (sPath.ToLower().Contains( sSrcAllUsersLoc.ToLower() ) )
                 {
-                    sMybePath = sPath.Replace(sSrcAllUsersLoc, sTgtAllUsersLoc);
+                    sMaybePath = sPath.Replace(sSrcAllUsersLoc, sTgtAllUsersLoc);
                     
-                    return sMybePath;
+                    return sMaybePath;
                 }
                 else	// No such name string
                 {
@@ -366,13 +366,13 @@ namespace VerticalAdMigrator
                 && sSrcInstallLoc.Length > 0
                 && sTgtInstallLoc.Length > 0)
             {
-                string sMybePath = sPath;
+                string sMaybePath = sPath;
 
                 if (sPath.ToLower().Contains(sSrcInstallLoc.ToLower()))
                 {
-                    sMybePath = sPath.Replace(sSrcInstallLoc, sTgtInstallLoc);
+                    sMaybePath = sPath.Replace(sSrcInstallLoc, sTgtInstallLoc);
 
-                    return sMybePath;
+                    return sMaybePath;
                 }
                 else	// No such name string
                 {
@@ -520,7 +520,7 @@ namespace VerticalAdMigrator
         {
             bool found = false;
 
-            string sMybeHeadPath;
+            string sMaybeHeadPath;
 
             String[] rSource = new String[rSourcePaths.Length + 1];
 
@@ -536,7 +536,7 @@ namespace VerticalAdMigrator
             {
                 if (sSrc.Length > 0 && sFolder.Length >= sSrc.Length)
                 {
-                    sMybeHeadPath = sFolder.Substring(0, sSrc.Length);
+                    sMaybeHeadPath = sFolder.Substring(0, sSrc.Length);
 
                     if (String.Compare(sFolder, 0, sSrc, 0, sSrc.Length, StringComparison.OrdinalIgnoreCase)==0)
                     {
@@ -593,11 +593,11 @@ namespace VerticalAdMigrator
 
                 if (sSource.Length > 0 && sFolder.Length >= sSource.Length)
                 {
-                    string sMybeHeadPath = sFolder.Substring(0, sSource.Length);
+                    string sMaybeHeadPath = sFolder.Substring(0, sSource.Length);
 
                     if (String.Compare(sFolder, 0, sSource, 0, sSource.Length, StringComparison.OrdinalIgnoreCase)==0)
                     {
-                        sFolder = sFolder.Replace(sMybeHeadPath, rTargetPaths[n % nFolders]);
+                        sFolder = sFolder.Replace(sMaybeHeadPath, rTargetPaths[n % nFolders]);
                     }
                 }
 

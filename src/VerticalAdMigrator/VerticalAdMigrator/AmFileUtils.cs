@@ -33,10 +33,10 @@ namespace VerticalAdMigrator
                 {
                     string fileName = Path.GetFileName(file);
                     string src = Path.Combine(source, fileName);
-                    string desc = Path.Combine(target, fileName);
-                    if (!File.Exists(desc) || overwrite)
+                    string dest = Path.Combine(target, fileName);
+                    if (!File.Exists(dest) || overwrite)
                     {
-                        File.Copy(src, desc, overwrite);
+                        File.Copy(src, dest, overwrite);
                     }
                 }
 
@@ -46,8 +46,8 @@ namespace VerticalAdMigrator
                 {
                     string subdirName = Path.GetFileName(subdir);
                     string src = Path.Combine(source, subdirName);
-                    string desc = Path.Combine(target, subdirName);
-                    if (!CopyDirAndFile(src, desc, overwrite))
+                    string dest = Path.Combine(target, subdirName);
+                    if (!CopyDirAndFile(src, dest, overwrite))
                     {
                         return false;
                     }

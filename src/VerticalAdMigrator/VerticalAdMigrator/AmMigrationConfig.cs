@@ -148,7 +148,7 @@ namespace VerticalAdMigrator
             attr = rule.Attributes[xOverwriteAttrName];
             if (attr != null && attr.Value.Equals("0"))
             {
-                theRule.overwirte = false;
+                theRule.overwrite = false;
             }
 
             attr = rule.Attributes[xBackupAttrName];

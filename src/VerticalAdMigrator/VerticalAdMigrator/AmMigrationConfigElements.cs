@@ -30,7 +30,7 @@ namespace VerticalAdMigrator
         public string[] exts;            //exts contains extensions like doc, document etc. ";" is the token in between.
         public string srcDir = "";
         public string destDir = "";
-        public bool overwirte = true;
+        public bool overwrite = true;
         public bool backup = true;
         public bool recursive = true;
 
@@ -40,12 +40,12 @@ namespace VerticalAdMigrator
             {
                 foreach (string ext in exts)
                 {
-                    AmFileUtils.CopyFilesToDir(srcDir, destDir, "*." + ext, recursive, overwirte, backup);
+                    AmFileUtils.CopyFilesToDir(srcDir, destDir, "*." + ext, recursive, overwrite, backup);
                 }
             }
             else
             {
-                AmFileUtils.CopyFilesToDir(srcDir, destDir, "*", recursive, overwirte, backup);
+                AmFileUtils.CopyFilesToDir(srcDir, destDir, "*", recursive, overwrite, backup);
             }
         }
     }

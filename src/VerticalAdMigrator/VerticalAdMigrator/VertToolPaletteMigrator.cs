@@ -62,7 +62,7 @@ namespace VerticalAdMigrator
         /// <param name="strValue"></param>
         /// <param name="path"></param>
         /// <returns></returns>
-        private string expandMarco(string strMacro, string strValue, string path)
+        private string expandMacro(string strMacro, string strValue, string path)
         {
             string strReturn = path;
             if (!strValue.StartsWith("%", StringComparison.Ordinal))
@@ -140,7 +140,7 @@ namespace VerticalAdMigrator
             XmlNode refNode = node.SelectSingleNode("@ref");
             if (refNode != null)
             {
-                string strFileName = expandMarco(PATHSPEC_CONTENT_DIR, strSourceContentRoot, refNode.InnerText);
+                string strFileName = expandMacro(PATHSPEC_CONTENT_DIR, strSourceContentRoot, refNode.InnerText);
                 if (isDependentContent(strFileName))
                 {
                     contents.Add(new DependentContent(currentXPath + "/@ref", strFileName));
@@ -150,7 +150,7 @@ namespace VerticalAdMigrator
             {
                 if (node.ChildNodes.Count == 1 && node.ChildNodes[0].NodeType == XmlNodeType.Text)
                 {
-                    string strFileName = expandMarco(PATHSPEC_CONTENT_DIR, strSourceContentRoot, node.ChildNodes[0].InnerText);
+                    string strFileName = expandMacro(PATHSPEC_CONTENT_DIR, strSourceContentRoot, node.ChildNodes[0].InnerText);
                     if (isDependentContent(strFileName))
                     {
                         contents.Add(new DependentContent(currentXPath, strFileName));
@@ -359,7 +359,7 @@ namespace VerticalAdMigrator
                     return;
                 }
                 cbFolders = MigrateCblCatalogs(ref sourceDoc, ref targetDoc);
-                MigUtil.Verify(MigrageCblGroups(ref sourceDoc, ref targetDoc),
+                MigUtil.Verify(MigrateCblGroups(ref sourceDoc, ref targetDoc),
                     "There is some problem while migrating groups in CBL file.");
                 if (!Directory.Exists(targetContentBrowserFolder))
                 {
@@ -438,7 +438,7 @@ namespace VerticalAdMigrator
             return cbFolders;
         }
 
-        private bool MigrageCblGroups(ref XmlDocument sourceDoc, ref XmlDocument targetDoc)
+        private bool MigrateCblGroups(ref XmlDocument sourceDoc, ref XmlDocument targetDoc)
         {
             if (sourceDoc == null || targetDoc == null)
             {
