@@ -37,7 +37,7 @@ namespace VerticalAdMigrator
       {
         // For other type of profiles APCProfile Autocad Architexture Etc
         // Registry entry exists and Its value is 0
-        if (pureAcadProfileKey.ToString() == ((int)0).ToString())
+        if (pureAcadProfileKey.ToString() == "0")
           isPureAutoCad = false;
       }
       profileKey.Close();

@@ -60,11 +60,10 @@ namespace VerticalAdMigrator
         {
           switch (action)
           {
-            case VertContentCatalogMigratorConfig.FilesAction:
-              this.MigratePartFiles(action as VertContentCatalogMigratorConfig.FilesAction);
+            case VertContentCatalogMigratorConfig.FilesAction filesAction:
+              this.MigratePartFiles(filesAction);
               break;
-            case VertContentCatalogMigratorConfig.RegAction:
-              var regAction = action as VertContentCatalogMigratorConfig.RegAction;
+            case VertContentCatalogMigratorConfig.RegAction regAction:
               this.MigrateReg(regAction);
 
               // get the full path for Autocad support paths
@@ -126,8 +125,7 @@ namespace VerticalAdMigrator
 
             foreach (var item in items.Values)
             {
-              var tName = item.Item1;
-              rKey.DeleteValue(tName, false);
+              rKey.DeleteValue(item.Item1, false);
             }
 
             int j, m = items.Values.Count();

@@ -56,7 +56,7 @@ namespace VerticalAdMigrator
             RegItem curItem = new RegItem();
 
             curItem.m_strName = RegKey.Name;
-            if (RegKey.Name.ToLowerInvariant().EndsWith("profiles", StringComparison.OrdinalIgnoreCase))
+            if (RegKey.Name.EndsWith("profiles", StringComparison.OrdinalIgnoreCase))
                     curItem.rootProfileNode = true;
 
             string strKey = RegKey.Name;
@@ -239,7 +239,7 @@ namespace VerticalAdMigrator
         internal void DeleteRegKey(string destRegKey)
         {
             var index = destRegKey.LastIndexOf(@"\", StringComparison.OrdinalIgnoreCase);
-            if (index <= 0 || index == destRegKey.Count() - 1)
+            if (index <= 0 || index == destRegKey.Length - 1)
             {
                 return;
             }

@@ -563,7 +563,7 @@ namespace VerticalAdMigrator
             if (srcProductInfo != null)
             {
                 srcVersion = srcProductInfo.Version;
-                try { sSrcProdNameGlob = srcProductInfo.EnvVars.Expand("%ProductNameGlob%").ToString(); }
+                try { sSrcProdNameGlob = srcProductInfo.EnvVars.Expand("%ProductNameGlob%"); }
                 catch { sSrcProdNameGlob = ""; }
                 if (string.IsNullOrEmpty(sSrcProdNameGlob) || sSrcProdNameGlob == "%ProductNameGlob%")
                     sSrcProdNameGlob = srcProductInfo.m_productName;
@@ -574,8 +574,7 @@ namespace VerticalAdMigrator
                 else sSrcProdNameShort = "";
             }
 
-            string mapFilePath = AppDomain.CurrentDomain.BaseDirectory + sSrcProdNameShort + "\\VertAdMigratorUidMapping.xml";
-            m_strMappingXmlPath = mapFilePath;
+            m_strMappingXmlPath = AppDomain.CurrentDomain.BaseDirectory + sSrcProdNameShort + "\\VertAdMigratorUidMapping.xml";
         }
 
         private bool LoadUidMappingDataFromXml()

@@ -51,7 +51,7 @@ namespace VerticalAdMigrator
             string parentFolder = GetParentFolderName(SourceCS.CUIFileName);
             bool fileIsAcadm = SourceCS.CUIFileBaseName.IsEqualNoCase("acadm");
             bool pathIsAcadm = parentFolder != null && parentFolder.IsEqualNoCase("acadm");
-            return (fileIsAcadm || pathIsAcadm) ? true : false;
+            return fileIsAcadm || pathIsAcadm;
         }
 
         protected string GetParentFolderName(string sFullPath)
