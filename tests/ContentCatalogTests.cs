@@ -7,7 +7,7 @@ using static VerticalAdMigrator.VertContentCatalogMigratorConfig;
 
 namespace VerticalAdMigrator.Tests
 {
-    /// <summary>Job 6: content catalog migration from a config.</summary>
+    /// <summary>Content catalog migration from a config.</summary>
     public class ContentCatalogTests : IDisposable
     {
         // Catalog folders end in "/": the code cuts the catalog file name off at the last "\\".

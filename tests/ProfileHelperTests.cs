@@ -6,7 +6,7 @@ using Xunit;
 
 namespace VerticalAdMigrator.Tests
 {
-    /// <summary>Jobs 4 and 5: the profile helpers and the help that the host calls.</summary>
+    /// <summary>The profile helpers and the help that the host calls.</summary>
     public class ProfileHelperTests : InstalledProductsTest
     {
         private const string TargetKey = StandInInstallation.TargetKey;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace VerticalAdMigrator.Tests
 {
-    /// <summary>Job 2: profile storage migration through GetProfileStorageMigrator.</summary>
+    /// <summary>Profile storage migration through GetProfileStorageMigrator.</summary>
     public class ProfileStorageTests : InstalledProductsTest
     {
         private readonly MessageLog log = new MessageLog();

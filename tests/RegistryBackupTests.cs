@@ -5,7 +5,7 @@ using Xunit;
 
 namespace VerticalAdMigrator.Tests
 {
-    /// <summary>Job 7: registry tree backup and restore.</summary>
+    /// <summary>Registry tree backup and restore.</summary>
     public class RegistryBackupTests
     {
         [Fact]

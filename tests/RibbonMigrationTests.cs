@@ -8,7 +8,7 @@ using Xunit;
 
 namespace VerticalAdMigrator.Tests
 {
-    /// <summary>Job 3: ribbon migration, element IDs mapped through VertAdMigratorUidMapping.xml.</summary>
+    /// <summary>Ribbon migration, element IDs mapped through VertAdMigratorUidMapping.xml.</summary>
     public class RibbonMigrationTests : InstalledProductsTest
     {
         // Where VertAdMigratorUidMappingReader looks: under Mono it checks the one file name

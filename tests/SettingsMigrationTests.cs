@@ -9,7 +9,7 @@ using Xunit;
 
 namespace VerticalAdMigrator.Tests
 {
-    /// <summary>Job 1: settings migration by rules, PreProcess then Start.</summary>
+    /// <summary>Settings migration by rules, PreProcess then Start.</summary>
     public class SettingsMigrationTests : InstalledProductsTest
     {
         [Fact]
