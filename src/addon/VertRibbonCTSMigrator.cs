@@ -9,10 +9,10 @@ namespace VerticalAdMigrator
         private VertAdMigratorUidMappingReader mappingReader;
 
 
-        public VertRibbonCTSMigrator(CustomizationSection sourceCUIx, CustomizationSection targetCUIx, IFileLog logger, VertAdMigratorUidMappingReader mVertAdMigratorUidMappingReader) :
+        public VertRibbonCTSMigrator(CustomizationSection sourceCUIx, CustomizationSection targetCUIx, IFileLog logger, VertAdMigratorUidMappingReader uidMappingReader) :
             base(sourceCUIx, targetCUIx, logger)
         {
-            mappingReader = mVertAdMigratorUidMappingReader;
+            mappingReader = uidMappingReader;
             base.PreserveTargetElementID = true;
             base.RetainRevision = true;
 

@@ -10,10 +10,10 @@ namespace VerticalAdMigrator
     {
         private VertAdMigratorUidMappingReader mappingReader;
 
-        public VertRibbonPanelMigrator(CustomizationSection sourceCUIx, CustomizationSection targetCUIx, Dictionary<string, string> uidMap, IFileLog logger, VertAdMigratorUidMappingReader mVertAdMigratorUidMappingReader) :
+        public VertRibbonPanelMigrator(CustomizationSection sourceCUIx, CustomizationSection targetCUIx, Dictionary<string, string> uidMap, IFileLog logger, VertAdMigratorUidMappingReader uidMappingReader) :
             base(sourceCUIx, targetCUIx, uidMap, logger)
         {
-            mappingReader = mVertAdMigratorUidMappingReader;
+            mappingReader = uidMappingReader;
             base.PreserveTargetElementID = true;
             base.RetainRevision = true;
         }

@@ -8,10 +8,10 @@ namespace VerticalAdMigrator
     {
         private VertAdMigratorUidMappingReader mappingReader;
 
-        public VertRibbonTabMigrator(CustomizationSection sourceCUIx, CustomizationSection targetCUIx, Dictionary<string, string> uidMap, IFileLog logger, VertAdMigratorUidMappingReader mVertAdMigratorUidMappingReader) :
+        public VertRibbonTabMigrator(CustomizationSection sourceCUIx, CustomizationSection targetCUIx, Dictionary<string, string> uidMap, IFileLog logger, VertAdMigratorUidMappingReader uidMappingReader) :
             base(sourceCUIx, targetCUIx, uidMap, logger)
         {
-            mappingReader = mVertAdMigratorUidMappingReader;
+            mappingReader = uidMappingReader;
             base.PreserveTargetElementID = true;
             base.RetainRevision = true;
         }
