@@ -94,7 +94,7 @@ namespace VerticalAdMigrator
             m_prodCatalogRegKeyBackMap = new Dictionary<string, CatalogRegKeyValue>();
             foreach (string strProfile in listProfiles)
             {
-                RegistryKey pRegKeyProfilePreferences = Registry.CurrentUser.OpenSubKey(CurProdRegKeyName + "\\" + PROFILES + "\\" + strProfile + "\\" + PREFERENCES + "\\");
+                using RegistryKey pRegKeyProfilePreferences = Registry.CurrentUser.OpenSubKey(CurProdRegKeyName + "\\" + PROFILES + "\\" + strProfile + "\\" + PREFERENCES + "\\");
                 if (pRegKeyProfilePreferences != null)
                 {
                     string[] subkeyNames = pRegKeyProfilePreferences.GetSubKeyNames();
@@ -115,6 +115,7 @@ namespace VerticalAdMigrator
                         vertkeyValue.m_vertRegBackup = new VerticalRegBackup.VerticalRegKeyBackup();
 
                         vertkeyValue.m_vertRegBackup.CreateBackupRegTree(pCatalogSubKey);
+                        pCatalogSubKey.Close();
 
                         m_prodCatalogRegKeyBackMap.Add(strProfile, vertkeyValue);
                     }                    
@@ -145,7 +146,7 @@ namespace VerticalAdMigrator
             m_partBaseRegKeyBackupMap = new Dictionary<string, PartBaseRegkeyValue>();
             foreach (string strProfile in listProfiles)
             {
-                RegistryKey pRegKeyProfilePreferences = Registry.CurrentUser.OpenSubKey(CurProdRegKeyName + "\\" + PROFILES + "\\" + strProfile + "\\" + PREFERENCES + "\\");
+                using RegistryKey pRegKeyProfilePreferences = Registry.CurrentUser.OpenSubKey(CurProdRegKeyName + "\\" + PROFILES + "\\" + strProfile + "\\" + PREFERENCES + "\\");
                 if (pRegKeyProfilePreferences != null)
                 {
                     string[] subkeyNames = pRegKeyProfilePreferences.GetSubKeyNames();
@@ -175,6 +176,7 @@ namespace VerticalAdMigrator
                                 break;
                             }
                         }
+                        pCatalogSubKey.Close();
                     }
                 }
             }
@@ -199,7 +201,7 @@ namespace VerticalAdMigrator
             string strPreferencesRelativePath = string.Format("{0}\\{1}\\{2}\\{3}\\",
                                                                 CurProdRegKeyName, PROFILES, strProfileProdName, PREFERENCES);
 
-            RegistryKey pRegKeyPreferences = Registry.CurrentUser.OpenSubKey(strPreferencesRelativePath);
+            using RegistryKey pRegKeyPreferences = Registry.CurrentUser.OpenSubKey(strPreferencesRelativePath);
             if (pRegKeyPreferences == null)
                 return false;
 
@@ -247,7 +249,7 @@ namespace VerticalAdMigrator
             string strPreferencesRelativePath = string.Format("{0}\\{1}\\{2}\\{3}\\",
                                                 CurProdRegKeyName, PROFILES, strProfileProdName, PREFERENCES);
 
-            RegistryKey pRegKeyPreferences = Registry.CurrentUser.OpenSubKey(strPreferencesRelativePath);
+            using RegistryKey pRegKeyPreferences = Registry.CurrentUser.OpenSubKey(strPreferencesRelativePath);
             if (pRegKeyPreferences == null)
                 return false;
 
@@ -283,6 +285,7 @@ namespace VerticalAdMigrator
                 }
 
                 pProfileRegKey.SetValue(CONFIGPATH, pregkeyValue.m_strValue);
+                pProfileRegKey.Close();
             }
             catch (Exception e)
             {

@@ -25,6 +25,7 @@ namespace VerticalAdMigrator.Tests
                     sub.SetValue("Path0", "elec.apc");
             }
             var backup = new VerticalRegKeyBackup();
+            Assert.False(backup.IsBackupValid());
             using (RegistryKey catalog = Registry.CurrentUser.OpenSubKey(parent + @"\Catalog"))
                 backup.CreateBackupRegTree(catalog);
 

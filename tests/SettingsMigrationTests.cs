@@ -200,6 +200,7 @@ namespace VerticalAdMigrator.Tests
         public void RestoreRegistryFromBackupTree_WritesBackTheBackedUpValues()
         {
             var regUtils = new AmRegistryUtils(null, null);
+            Assert.False(regUtils.IsBackupValid());
             regUtils.CreateBackupRegTree(StandInInstallation.TargetKey + @"\Profiles");
             using (RegistryKey general = TargetProfile("General"))
                 general.SetValue("WSCURRENT", "Drafting");

@@ -24,7 +24,7 @@ namespace VerticalAdMigrator
     
         public bool IsBackupValid()
         {
-            return m_tree.IsValid();
+            return m_tree != null && m_tree.IsValid();
         }
 
         ///////////////////
@@ -101,6 +101,9 @@ namespace VerticalAdMigrator
                     RegistryKey SubKey = RegKey.OpenSubKey(strSubKeyName);
                     m_treeIterator.PushTraverseLoc();
                     m_treeIterator.NextChild();
+                    // down to the child just inserted, the last one
+                    while (m_treeIterator.HasSiblingAfter())
+                        m_treeIterator.NextSibling();
                     CreateBackupRegTreeRecursive(SubKey);
                     m_treeIterator.PopTraverseLoc();
                 }

@@ -237,7 +237,7 @@ namespace VerticalRegBackup
 
 		public bool IsBackupValid()
 		{
-			return m_tree.IsValid();
+			return m_tree != null && m_tree.IsValid();
 		}
 
 		public void CreateBackupRegTree(RegistryKey RegKey)
@@ -285,11 +285,13 @@ namespace VerticalRegBackup
 			{
 				foreach (string strFolder in strFolderNameList)
 				{
-					RegistryKey tempKey = RegKey.OpenSubKey(strFolder);
+					using RegistryKey tempKey = RegKey.OpenSubKey(strFolder);
 					
-					//Relationship changed
+					//Relationship changed: down to the child just inserted, the last one
 					m_treeIterator.PushTraverseLoc();
 					m_treeIterator.NextChild();
+					while (m_treeIterator.HasSiblingAfter())
+						m_treeIterator.NextSibling();
 					CreateBackupRegTreeRecursive(tempKey);
 					m_treeIterator.PopTraverseLoc();
 				}
@@ -316,7 +318,7 @@ namespace VerticalRegBackup
 		{
 			RegItem item = m_treeIterator.GetCurrentItem();
 			//Restore Key(frist create key if not exist)
-			RegistryKey tempKey = Registry.CurrentUser.CreateSubKey(item.m_strPath);
+			using RegistryKey tempKey = Registry.CurrentUser.CreateSubKey(item.m_strPath);
 
 			//Restore Values
 			if (item.m_dictValue.Keys != null)
