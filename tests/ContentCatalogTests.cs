@@ -129,11 +129,25 @@ namespace VerticalAdMigrator.Tests
             Guid id = WritePart(Src, "bolt", true, image, drawing);
             if (destPart)
                 WritePart(Dst, "oldbolt", false, guid: id);
-
-            MigrateFiles();
+            // MEPCMFlag turns on the migrator's log, c:\cm_logger.txt, a file name in the current folder here
+            using (RegistryKey flag = Registry.CurrentUser.CreateSubKey(@"Software\Autodesk\AutoCAD"))
+                flag.SetValue("MEPCMFlag", "true");
+            string folder = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = root;
+            try
+            {
+                MigrateFiles();
+            }
+            finally
+            {
+                Environment.CurrentDirectory = folder;
+                using (RegistryKey flag = Registry.CurrentUser.OpenSubKey(@"Software\Autodesk\AutoCAD", true))
+                    flag.DeleteValue("MEPCMFlag");
+            }
 
             Assert.False(File.Exists(Dst + "bolt.xml"));
             Assert.Equal(destPart, File.Exists(Dst + "oldbolt.xml"));
+            Assert.DoesNotContain("is migrated", File.ReadAllText(root + @"c:\cm_logger.txt"));
         }
 
         [Fact]
@@ -154,6 +168,24 @@ namespace VerticalAdMigrator.Tests
                 Assert.Equal(new[] { "path0", "path1", "path2" }, k.GetValueNames().OrderBy(n => n));
                 Assert.Equal(new[] { "b.apc", "c.apc", "new.apc" }, new[] { "path0", "path1", "path2" }.Select(n => k.GetValue(n)));
             }
+        }
+
+        [Fact]
+        public void CatalogPackage_SourceCatalogPathWithForwardSlashes_IsAppendedToTheTargetCatalog()
+        {
+            string key = @"Software\VertAdMigratorTests\" + Guid.NewGuid().ToString("N");
+            foreach (var (release, apc) in new[] { ("Src", "C:/Catalogs/Pipe.apc"), ("Dst", @"C:\Catalogs\Duct.apc") })
+            {
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(key + @"\" + release))
+                    k.SetValue("AllUsersFolder", @"C:\ProgramData\Autodesk\");
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(key + @"\" + release + @"\Profiles\P\Preferences\AecbCatalog\Cat1"))
+                    k.SetValue("Path0", apc);
+            }
+
+            Assert.True(new VertContentCatalogMigratorImp().Migrate("P", key + @"\Src", key + @"\Dst"));
+
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(key + @"\Dst\Profiles\P\Preferences\AecbCatalog\Cat1"))
+                Assert.Contains(@"c:\catalogs\pipe.apc", k.GetValueNames().Select(n => k.GetValue(n)));
         }
 
         [Fact]

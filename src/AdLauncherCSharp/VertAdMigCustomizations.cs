@@ -94,10 +94,10 @@ namespace VerticalAdMigrator
       try
       {
         string strProfile = "";
-        RegistryKey appKey = Registry.LocalMachine.OpenSubKey(StartupEnv.ProductRegRootKey);
+        using RegistryKey appKey = Registry.LocalMachine.OpenSubKey(StartupEnv.ProductRegRootKey);
         if (null != appKey)
         {
-          RegistryKey profileKey = appKey.OpenSubKey("Profiles");
+          using RegistryKey profileKey = appKey.OpenSubKey("Profiles");
           if (null != profileKey)
           {
             strProfile = (String)profileKey.GetValue("default");

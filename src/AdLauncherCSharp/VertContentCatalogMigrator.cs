@@ -219,13 +219,14 @@ namespace VerticalAdMigrator
               // nothing replaced it: bring the destination part back
               File.Move(removedFileName, destPart.Filename);
             }
-            TheLogger.LogMigratePartFile(p.Filename);
+            else
+              TheLogger.LogMigratePartFile(p.Filename);
           }
         }
         else
         {
-          DoCopyPartFile(p, sourceAPCFolder, destAPCFolder);
-          TheLogger.LogMigratePartFile(p.Filename);
+          if (DoCopyPartFile(p, sourceAPCFolder, destAPCFolder))
+            TheLogger.LogMigratePartFile(p.Filename);
         }
       }
       TheLogger.Flush();

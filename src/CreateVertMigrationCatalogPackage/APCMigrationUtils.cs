@@ -160,7 +160,7 @@ namespace VerticalAdMigrator
             m_strSourceUserFolder = "";
             m_strTargetUserFolder = "";
 
-            var reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_strSourceProductRegKey);
+            using var reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_strSourceProductRegKey);
             if (reg != null)
             {
                 var v = reg.GetValue(USERROOTFOLDER);
@@ -172,7 +172,7 @@ namespace VerticalAdMigrator
                     m_strSourceUserFolder += '\\';
                 }
             }
-            var targetReg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_strTargetProductRegKey);
+            using var targetReg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(m_strTargetProductRegKey);
             if (targetReg != null)
             {
                 m_strTargetUserFolder = targetReg.GetValue(USERROOTFOLDER).ToString();
@@ -200,14 +200,14 @@ namespace VerticalAdMigrator
             listStrings.Add(m_strProfileName);
             listStrings.Add(PREFERENCES);
 
-            var reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strProdInfoRegKey + @"\Profiles\" + m_strProfileName + @"\Preferences\");
+            using var reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strProdInfoRegKey + @"\Profiles\" + m_strProfileName + @"\Preferences\");
             if (reg != null)
             {
                 var profileList = reg.GetSubKeyNames();
                 Microsoft.Win32.RegistryKey regCatalog = null;
                 foreach (var p in profileList)
                 {
-                    if (p.Contains(CATALOG))
+                    if (p.IndexOf(CATALOG, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         regCatalog = reg.OpenSubKey(p);
                         listStrings.Add(p);
@@ -229,7 +229,7 @@ namespace VerticalAdMigrator
                     var catalogList = regCatalog.GetSubKeyNames();
                     foreach (var catalog in catalogList)
                     {
-                        var regCatalogProp = regCatalog.OpenSubKey(catalog);
+                        using var regCatalogProp = regCatalog.OpenSubKey(catalog);
                         if (regCatalogProp != null)
                         {
                             listStrings.Add(catalog);
@@ -242,7 +242,7 @@ namespace VerticalAdMigrator
                                 {
                                     listStrings.Add(prop);
                                     string fieldPropValue = regCatalogProp.GetValue(prop) as string;
-                                    fieldPropValue = fieldPropValue.Replace('/', '\\');
+                                    fieldPropValue = fieldPropValue.Replace('/', '\\').TrimEnd('\\');
                                     fieldPropValue = fieldPropValue.ToLower();
                                     string RegKey = string.Join("\\", listStrings);
 
@@ -260,6 +260,7 @@ namespace VerticalAdMigrator
                             listStrings.RemoveAt(listStrings.Count - 1);
                         }
                     }
+                    regCatalog.Close();
                 }
             }
         }
@@ -268,14 +269,14 @@ namespace VerticalAdMigrator
         {
             if (strProdRegKey != null)
             {
-                var reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strProdRegKey + @"\Profiles\" + m_strProfileName + @"\Preferences\");
+                using var reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strProdRegKey + @"\Profiles\" + m_strProfileName + @"\Preferences\");
                 if (reg != null)
                 {
                     var profileList = reg.GetSubKeyNames();
                     Microsoft.Win32.RegistryKey regCatalog = null;
                     foreach (var p in profileList)
                     {
-                        if (p.Contains(CATALOG))
+                        if (p.IndexOf(CATALOG, StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             regCatalog = reg.OpenSubKey(p);
                             break;
@@ -289,7 +290,7 @@ namespace VerticalAdMigrator
                         foreach (var catalog in catalogList)
                         {
                             /* read data in the catalog number */
-                            var regCatalogProp = regCatalog.OpenSubKey(catalog);
+                            using var regCatalogProp = regCatalog.OpenSubKey(catalog);
                             if (regCatalogProp != null)
                             {
                                 var propList = regCatalogProp.GetValueNames();
@@ -300,7 +301,7 @@ namespace VerticalAdMigrator
                                     if (lowerProp.Contains(strPath))
                                     {
                                         string fieldPropValue = regCatalogProp.GetValue(prop) as string;
-                                        fieldPropValue = fieldPropValue.TrimEnd('\\');
+                                        fieldPropValue = fieldPropValue.Replace('/', '\\').TrimEnd('\\');
                                         fieldPropValue = fieldPropValue.ToLower();
                                         if (APCFileMap.ContainsKey(catalog))
                                         {
@@ -316,6 +317,7 @@ namespace VerticalAdMigrator
                                 }
                             }
                         }
+                        regCatalog.Close();
                         if (APCFileMap.Count > 0)
                         {
                             return APCFileMap;	//get effective APC file path for migration.
@@ -497,7 +499,7 @@ namespace VerticalAdMigrator
             strSourceRegKeyRoot = strSourceRegKeyRoot.Substring(strRoot.Length);			//remove "HKEY_CURRENT_USER"
 
             string strFullKeyName = strSourceRegKeyRoot + strSubKey;
-            Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strFullKeyName);
+            using Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(strFullKeyName);
             var pathList = regKey.GetValueNames();
             int paths = pathList.Length;
 

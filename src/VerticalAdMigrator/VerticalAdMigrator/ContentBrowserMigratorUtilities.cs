@@ -228,7 +228,7 @@ namespace VerticalAdMigrator
                 {
                     return null;
                 }
-                RegistryKey productKey = Registry.LocalMachine.OpenSubKey(productInfo.m_regRootKey);
+                using RegistryKey productKey = Registry.LocalMachine.OpenSubKey(productInfo.m_regRootKey);
                 if (productKey == null)
                 {
                     return null;

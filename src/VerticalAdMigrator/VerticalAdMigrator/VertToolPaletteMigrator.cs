@@ -84,7 +84,7 @@ namespace VerticalAdMigrator
                     if (subKeys.Length != 0)
                     {
                         RegistryKey toolsKey = tcKey.OpenSubKey(subKeys[0] + TOOLS_KEY);
-                        if (null != toolsKey)
+                        if (null != toolsKey && toolsKey.GetValue(CONTENT_ROOT_NAME) is string)
                         {
                             String strKeyValue = toolsKey.GetValue(CONTENT_ROOT_NAME) as string;
 
@@ -232,7 +232,7 @@ namespace VerticalAdMigrator
                         if (srcFileInfo.Exists &&
                             strSource.StartsWith(strSourceContentRoot, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            string target = strSource.Replace(strSourceContentRoot, strMigratedContentRoot);
+                            string target = strMigratedContentRoot + strSource.Substring(strSourceContentRoot.Length);
                             FileInfo tgtFileInfo = new FileInfo(target);
                             if (!tgtFileInfo.Exists)
                             {
@@ -342,6 +342,7 @@ namespace VerticalAdMigrator
                 Path.GetFileName(targetCBLLocation));
             if (!File.Exists(targetContentBrowserBackupFileName))
             {
+                ContentBrowserMigratorUtilities.CopyDirectoryAndFile(backupFolder, targetContentBrowserFolder, true);
                 LogHelper.LogError("Content Browser migration failed due to could not find the default source ContentBrowserLibrary.cbl.");
                 return;
             }
@@ -356,6 +357,7 @@ namespace VerticalAdMigrator
                 if (string.Compare(sourceDoc.DocumentElement.Name, "Library", StringComparison.Ordinal) != 0 ||
                     !sourceDoc.HasChildNodes)
                 {
+                    ContentBrowserMigratorUtilities.CopyDirectoryAndFile(backupFolder, targetContentBrowserFolder, true);
                     return;
                 }
                 cbFolders = MigrateCblCatalogs(ref sourceDoc, ref targetDoc);
