@@ -317,7 +317,7 @@ namespace VerticalAdMigrator
 
                 if (sPath.ToLower().Contains(sSrcProdNameShort.ToLower()))
                 {
-                    sMaybePath = sPath.Replace(sSrcProdNameShort, sTgtProdNameShort);
+                    sMaybePath = System.Text.RegularExpressions.Regex.Replace(sPath, System.Text.RegularExpressions.Regex.Escape(sSrcProdNameShort), m => sTgtProdNameShort, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                     if (pathExists(sMaybePath))
                         return sMaybePath;
@@ -345,7 +345,7 @@ namespace VerticalAdMigrator
 
 	            if (sPath.ToLower().Contains( sSrcAllUsersLoc.ToLower() ) )
                 {
-                    sMaybePath = sPath.Replace(sSrcAllUsersLoc, sTgtAllUsersLoc);
+                    sMaybePath = System.Text.RegularExpressions.Regex.Replace(sPath, System.Text.RegularExpressions.Regex.Escape(sSrcAllUsersLoc), m => sTgtAllUsersLoc, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     
                     return sMaybePath;
                 }
@@ -370,7 +370,7 @@ namespace VerticalAdMigrator
 
                 if (sPath.ToLower().Contains(sSrcInstallLoc.ToLower()))
                 {
-                    sMaybePath = sPath.Replace(sSrcInstallLoc, sTgtInstallLoc);
+                    sMaybePath = System.Text.RegularExpressions.Regex.Replace(sPath, System.Text.RegularExpressions.Regex.Escape(sSrcInstallLoc), m => sTgtInstallLoc, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                     return sMaybePath;
                 }
@@ -813,7 +813,7 @@ namespace VerticalAdMigrator
             bool bRes = VertCatalogRegistryKeyBackupHandler.Instance().Restore(strProfileProdName);
 
             //Customized Brushes Restore
-            bRes = VertCustomizedCatalogRegistryKeyBackupHandler.instance.Restore(strProfileProdName);
+            bRes = VertCustomizedCatalogRegistryKeyBackupHandler.instance.Restore(strProfileProdName) && bRes;
 
             return bRes;
         }

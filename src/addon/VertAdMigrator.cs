@@ -166,8 +166,8 @@ namespace VerticalAdMigrator
                 {
                     if (keyD != null)
                     {
-                        RegistryKey keyD2 = keyD.CreateSubKey("<<AdMigrator_Temp>>");
-                        RegistryKey keyD3 = keyD2.CreateSubKey("General");
+                        using RegistryKey keyD2 = keyD.CreateSubKey("<<AdMigrator_Temp>>");
+                        using RegistryKey keyD3 = keyD2.CreateSubKey("General");
                         keyD3.SetValue("TemplatePath",
                             (srcProductInfo.EnvVars.Expand("%LocalRootFolder%") + "Template"));
                     }
@@ -176,8 +176,8 @@ namespace VerticalAdMigrator
                 {
                     if (keyS != null)
                     {
-                        RegistryKey keyS2 = keyS.CreateSubKey("<<AdMigrator_Temp>>");
-                        RegistryKey keyS3 = keyS2.CreateSubKey("General");
+                        using RegistryKey keyS2 = keyS.CreateSubKey("<<AdMigrator_Temp>>");
+                        using RegistryKey keyS3 = keyS2.CreateSubKey("General");
                         keyS3.SetValue("TemplatePath",
                             (destProductInfo.EnvVars.Expand("%LocalRootFolder%") + "Template"));
                     }
@@ -185,6 +185,7 @@ namespace VerticalAdMigrator
             }
             catch (Exception)
             {
+                UnregisterTemplateWatcher();    // stops the watcher and removes the temporary keys made so far
                 templateWatcher = null;
             }
         }
@@ -194,20 +195,21 @@ namespace VerticalAdMigrator
             if (templateWatcher != null)
             {
                 templateWatcher.EnableRaisingEvents = false;
+                templateWatcher.Dispose();
                 templateWatcher = null;
 
                 using (RegistryKey keyD = Registry.CurrentUser.OpenSubKey(srcProductInfo.m_regRootKey + "\\Profiles", true))
                 {
                     if (keyD != null)
                     {
-                        keyD.DeleteSubKeyTree("<<AdMigrator_Temp>>");
+                        keyD.DeleteSubKeyTree("<<AdMigrator_Temp>>", false);
                     }
                 }
                 using (RegistryKey keyS = Registry.CurrentUser.OpenSubKey(destProductInfo.m_regRootKey + "\\Profiles", true))
                 {
                     if (keyS != null)
                     {
-                        keyS.DeleteSubKeyTree("<<AdMigrator_Temp>>");
+                        keyS.DeleteSubKeyTree("<<AdMigrator_Temp>>", false);
                     }
                 }
             }

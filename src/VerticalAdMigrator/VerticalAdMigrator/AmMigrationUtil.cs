@@ -24,7 +24,7 @@ namespace VerticalAdMigrator
                 return "";
             }
 
-            StreamReader iniFile = File.OpenText(iniFullName);
+            using StreamReader iniFile = File.OpenText(iniFullName);
             string line = iniFile.ReadLine();
             string prodRootRegKey = "";
             while (line != null)
@@ -57,7 +57,7 @@ namespace VerticalAdMigrator
             }
 
             // Example : location [String] = "d:\Content 2024\Acadm\gef\gef_gdb";
-            StreamReader sr = new StreamReader(acmCfgPath, System.Text.Encoding.Default);
+            using StreamReader sr = new StreamReader(acmCfgPath, System.Text.Encoding.Default);
             string instCfgLine = sr.ReadLine();
             bool bStart = false;
             while (instCfgLine != null)
