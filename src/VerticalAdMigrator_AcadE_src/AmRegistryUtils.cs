@@ -47,6 +47,7 @@ namespace VerticalAdMigrator
             key = Registry.CurrentUser.OpenSubKey(RegistryName);
             if (key != null)
                 CreateBackupRegTree(key);
+            key?.Close();
         }
 
         ////////////////////////////////////////////////////////
@@ -98,7 +99,7 @@ namespace VerticalAdMigrator
             if (strArraySubKeyNames != null)
                 foreach (String strSubKeyName in strArraySubKeyNames)
                 {
-                    RegistryKey SubKey = RegKey.OpenSubKey(strSubKeyName);
+                    using RegistryKey SubKey = RegKey.OpenSubKey(strSubKeyName);
                     m_treeIterator.PushTraverseLoc();
                     m_treeIterator.NextChild();
                     // down to the child just inserted, the last one
@@ -111,8 +112,8 @@ namespace VerticalAdMigrator
 
         private String[] UnionRegSubKeyNames(string srcRegKey, string destRegKey)
         {
-            RegistryKey srcRegistryKey = Registry.CurrentUser.OpenSubKey(srcRegKey);
-            RegistryKey destRegistryKey = Registry.CurrentUser.OpenSubKey(destRegKey);
+            using RegistryKey srcRegistryKey = Registry.CurrentUser.OpenSubKey(srcRegKey);
+            using RegistryKey destRegistryKey = Registry.CurrentUser.OpenSubKey(destRegKey);
 
             if (srcRegistryKey == null && destRegistryKey == null)
                 return new String[] { };
@@ -159,7 +160,7 @@ namespace VerticalAdMigrator
         {
             // grab the current item and restore it - create a key if it does not exist
             RegItem curItem = m_treeIterator.GetCurrentItem();
-            RegistryKey RegKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(curItem.m_strPath);
+            using RegistryKey RegKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(curItem.m_strPath);
 
             // write out the values
             if (curItem.Values != null)
@@ -206,13 +207,13 @@ namespace VerticalAdMigrator
         }
         public string[] GetAllProfileNames(string root)
         {
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(root);
+            using RegistryKey key = Registry.CurrentUser.OpenSubKey(root);
             return key.GetSubKeyNames();
         }
 
         internal void DeleteOneRegValue(string destRegKey, string valueName)
         {
-            var dstKey = Registry.CurrentUser.OpenSubKey(destRegKey, true);
+            using var dstKey = Registry.CurrentUser.OpenSubKey(destRegKey, true);
             if (dstKey != null && dstKey.GetValue(valueName) != null)
             {
                 dstKey.DeleteValue(valueName);
@@ -260,14 +261,15 @@ namespace VerticalAdMigrator
 
         internal void OverwriteOneRegValue(string srcRegKey, string destRegKey, string valueName)
         {
-            var srcKey = Registry.CurrentUser.OpenSubKey(srcRegKey);
+            using var srcKey = Registry.CurrentUser.OpenSubKey(srcRegKey);
             if (srcKey != null && srcKey.GetValue(valueName) != null)
             {
-                if (Registry.CurrentUser.OpenSubKey(destRegKey, true) == null)
+                var dstKey = Registry.CurrentUser.OpenSubKey(destRegKey, true);
+                if (dstKey == null)
                 {
                     CreateDestinationEntry(destRegKey);
+                    dstKey = Registry.CurrentUser.OpenSubKey(destRegKey, true);
                 }
-                var dstKey = Registry.CurrentUser.OpenSubKey(destRegKey, true);
                 dstKey.SetValue(valueName, srcKey.GetValue(valueName));
                 dstKey.Close();
 
@@ -278,7 +280,7 @@ namespace VerticalAdMigrator
         internal void OverwriteAllRegValues(string srcRegKey, string destRegKey)
         {
             VertAdMigrator.logger.LogXMLElement(AmLogOperation.Registry, AmLogCategory.OverwriteAll, @"[" + destRegKey + @"]");
-            var srcKey = Registry.CurrentUser.OpenSubKey(srcRegKey);
+            using var srcKey = Registry.CurrentUser.OpenSubKey(srcRegKey);
             if (srcKey != null)
             {
                 foreach (var valueName in srcKey.GetValueNames())
@@ -324,7 +326,7 @@ namespace VerticalAdMigrator
             }
             else
             {
-                var srcKey = Registry.CurrentUser.OpenSubKey(srcRegKey);
+                using var srcKey = Registry.CurrentUser.OpenSubKey(srcRegKey);
                 if (srcKey != null && srcKey.GetValue(valueName) != null)
                 {
                     var destEncVal = srcProductInfo.EnvVars.Encode((srcKey.GetValue(valueName)).ToString());
@@ -337,19 +339,21 @@ namespace VerticalAdMigrator
                     VertAdMigrator.logger.LogXMLElement(AmLogOperation.Registry, AmLogCategory.RetainFromSrc, @"[" + destRegKey + @" @ " + valueName + @"] -> """ + fillDestEnvVars + @"""");
                 }
             }
+            SrcKey?.Close();
         }
 
         private RegistryKey OpenDestRegKey(string destRegKey, bool openForWrite)
         {
-            if (Registry.CurrentUser.OpenSubKey(destRegKey, openForWrite) == null)
+            RegistryKey destKey = Registry.CurrentUser.OpenSubKey(destRegKey, openForWrite);
+            if (destKey == null)
                 CreateDestinationEntry(destRegKey);
-            return Registry.CurrentUser.OpenSubKey(destRegKey, openForWrite);
+            return destKey ?? Registry.CurrentUser.OpenSubKey(destRegKey, openForWrite);
         }
 
         internal void RetainAllRegValues(string srcRegKey, string destRegKey)
         {
             VertAdMigrator.logger.LogXMLElement(AmLogOperation.Registry, AmLogCategory.RetainAll, @"[" + destRegKey + @"]");
-            var srcKey = Registry.CurrentUser.OpenSubKey(srcRegKey);
+            using var srcKey = Registry.CurrentUser.OpenSubKey(srcRegKey);
             if (srcKey != null)
             {
                 foreach (var valueName in srcKey.GetValueNames())
@@ -394,6 +398,8 @@ namespace VerticalAdMigrator
                 CreateDestinationEntry(TargetKey);
                 DestKey = Registry.CurrentUser.OpenSubKey(TargetKey, true);
                 CloneKey(SrcKey, DestKey);
+                SrcKey.Close();
+                DestKey.Close();
             }
         }
 
@@ -424,6 +430,8 @@ namespace VerticalAdMigrator
                 srcPtr = Source.OpenSubKey(strSrcSubKeyName);
                 newPtr = Target.CreateSubKey(strSrcSubKeyName);
                 CloneKey(srcPtr, newPtr);
+                srcPtr.Close();
+                newPtr.Close();
             }
             return true;
         }
@@ -455,14 +463,16 @@ namespace VerticalAdMigrator
 
             try
             {
-                if (KeyToDelete.OpenSubKey(RegistryKey) != null)
-                    KeyToDelete.DeleteSubKeyTree(RegistryKey);
+                using (Microsoft.Win32.RegistryKey existingKey = KeyToDelete.OpenSubKey(RegistryKey))
+                    if (existingKey != null)
+                        KeyToDelete.DeleteSubKeyTree(RegistryKey);
             }
             catch (System.ArgumentException) { }  // don't worry about handling this exception
             catch (System.SystemException e)
             {
                 string strError = string.Format("User does not have proper permission to write to this key. But they should because it is in HKCU. Name:{0} Msg:{1}",
                                 RegistryKey, e.Message);
+                VertAdMigrator.logger?.LogXMLElement(AmLogOperation.Error, AmLogCategory.Delete, strError);
             }
         }
     };

@@ -134,15 +134,16 @@ namespace VerticalAdMigrator
 
             try
             {
-                if (KeyToDelete.OpenSubKey(BackupNodeName) != null)
-                    KeyToDelete.DeleteSubKeyTree(BackupNodeName);
+                using (RegistryKey existingKey = KeyToDelete.OpenSubKey(BackupNodeName))
+                    if (existingKey != null)
+                        KeyToDelete.DeleteSubKeyTree(BackupNodeName);
             }
             catch (System.ArgumentException) { }  // don't worry about handling this exception
             catch (System.SystemException e)
             {
                 string strError = string.Format("User does not have proper permission to write to this key. But they should because it is in HKCU. Name:{0} Msg:{1}",
                                 BackupNodeName, e.Message);
-
+                VertAdMigrator.logger?.LogXMLElement(AmLogOperation.Error, AmLogCategory.Delete, strError);
             }
         }
 
@@ -151,7 +152,7 @@ namespace VerticalAdMigrator
         {
             if (CreateDestinationEntry())
             {
-                RegistryKey SubKey = Registry.CurrentUser.OpenSubKey(BackupNodeName, true);
+                using RegistryKey SubKey = Registry.CurrentUser.OpenSubKey(BackupNodeName, true);
                 // just copy all the values over
                 foreach (RegValuePair e in Values)
                     SubKey.SetValue(e.Name, e.Value);
