@@ -264,12 +264,7 @@ namespace VerticalAdMigrator
             using var srcKey = Registry.CurrentUser.OpenSubKey(srcRegKey);
             if (srcKey != null && srcKey.GetValue(valueName) != null)
             {
-                var dstKey = Registry.CurrentUser.OpenSubKey(destRegKey, true);
-                if (dstKey == null)
-                {
-                    CreateDestinationEntry(destRegKey);
-                    dstKey = Registry.CurrentUser.OpenSubKey(destRegKey, true);
-                }
+                var dstKey = OpenDestRegKey(destRegKey, true);
                 dstKey.SetValue(valueName, srcKey.GetValue(valueName));
                 dstKey.Close();
 
