@@ -84,10 +84,8 @@ namespace VerticalAdMigrator
                     if (subKeys.Length != 0)
                     {
                         RegistryKey toolsKey = tcKey.OpenSubKey(subKeys[0] + TOOLS_KEY);
-                        if (null != toolsKey && toolsKey.GetValue(CONTENT_ROOT_NAME) is string)
+                        if (null != toolsKey && toolsKey.GetValue(CONTENT_ROOT_NAME) is string strKeyValue)
                         {
-                            String strKeyValue = toolsKey.GetValue(CONTENT_ROOT_NAME) as string;
-
                             if (strKeyValue.EndsWith("\\", StringComparison.Ordinal))
                             {
                                 strKeyValue = strKeyValue.Substring(0, strKeyValue.Length - 1);
